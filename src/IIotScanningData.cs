@@ -1,7 +1,7 @@
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.Plugin.Iot.DomainModel;
 
-namespace Torritix.DordeTor.Client.Plugin.Iot
+namespace Torritix.DordeTor.Client.Plugin.Iot.Internal
 {
     /// <summary>
     /// Interface to access/modify iot scan data

@@ -30,7 +30,7 @@ using Torritix.DordeTor.Client.Utilities.Contracts;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Torritix.DordeTor.Client.Plugin.Iot {
-    [Plugin(PluginId, "Iot plugin", Version = "1.0")]
+    [PluginAttribute(PluginId, "Iot plugin", Version = "1.0")]
     [Descriptor(Description = PluginDescription)]
     [Publisher(Name = PublisherCompany, Website = "https://torritix.com", Support = PublisherSupport)]
     [PublishedInterface(typeof(IIotPlugin))]

@@ -1,4 +1,5 @@
 using Torritix.DordeTor.Client.DomainModel;
+using Torritix.DordeTor.Client.Plugin.Iot.DataStore;
 using Torritix.DordeTor.Client.Plugin.Iot.DomainModel;
 
 namespace Torritix.DordeTor.Client.Plugin.Iot

@@ -10,6 +10,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DomainModel
         /// </summary>
         Initialized,
         /// <summary>
+        /// The same starting stage, before the catalog scan is requested.
+        /// </summary>
+        Undefined = Initialized,
+        /// <summary>
         /// The catalog scan stage. It comes before install because install acts on the drivers this
         /// scan found.
         /// </summary>
@@ -86,7 +90,26 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DomainModel
         /// Specifies that command is Remote action V2
         /// </summary>
         [ClientNode("RemoteActionV2")]
-        CommercialDtc
+        CommercialDtc,
+
+        /// <summary>
+        /// Specifies that command is a passive TD scan
+        /// </summary>
+        PassiveTdScan
+    }
+
+    /// <summary>
+    /// The IIotPlugin calls whose failure is reported back by SendErrorMessageOnException.
+    /// </summary>
+    public enum IotExceptions
+    {
+        PageNameOnNotificationClick,
+        IotCmdNameOnTncSelection,
+        IOTscanReadiness,
+        IOTHWRemediationStatus,
+        CancelingSoftwareScan,
+        ErrorResponseUnavailablePupAsync,
+        ErrorinRunPassiveRunNowButtonClickAsync
     }
 
     

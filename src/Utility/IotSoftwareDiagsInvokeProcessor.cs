@@ -11,6 +11,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Torritix.Client.Framework.Common;
 using Torritix.DordeTor.Client.Plugin.Iot.DomainModel;
 using Torritix.DordeTor.Client.Plugin.Iot.DataStore;

@@ -8,7 +8,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
     public interface ICommercialDtcApiHelper
     {
         /// <summary>
-        /// Call Satd api
+        /// Call Satd api for a commercial DTC command, using the given access token.
         /// </summary>
         (DtcRemoteActions, CommercialDtcResponseData) CallSatdApiAndUpdateCommandDetails(CommercialDtcCommandInfo commercialDtcCommand, string accessToken);
     }
