@@ -587,7 +587,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
                 string error = IotCodeInformation.InvalidPupRemoval.Code;
                 Dictionary<string, dynamic> result = new Dictionary<string, dynamic>();
                 result.Add("TestResult", TestResult.RemediationFailed);
-                result.Add("UnAvailablePup", GetParmsDetailsAsync());
+                result.Add("UnAvailablePup", GetParmsDetailsAsync().Result);
 
                 _iotResponseHandler.SendReportedPropertyAndTelemetryMessage(remoteCommand, activityId, result, error);
 

@@ -21,7 +21,6 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
     using Torritix.DordeTor.Client.SystemInformation.RDP;
     using Torritix.DordeTor.Client.Utilities;
     using Torritix.DordeTor.Client.Utilities.Contracts;
-    using Torritix.DordeTor.Client.Utilities.Extension;
     using Torritix.DordeTor.Client.Utilities.Providers;
     using Torritix.DordeTor.Client.Utilities.StateLogger;
     using Torritix.DordeTor.Client.WebServiceInfrastructure;

@@ -78,14 +78,15 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api
 
         /// <summary>
         /// Saves the delta command and records cmdTime as the last validated time. Returns false if
-        /// the synchronous save throws.
+        /// the save fails.
         /// </summary>
         public bool SaveSiteConfigCommand(string siteConfigCommandString, long cmdTime, long? dtVersion)
         {
             bool commandSaved = true;
             try
             {
-                _iotDataAccess.SaveSiteConfigDeltaCommand(siteConfigCommandString, dtVersion, EIoTCommand.SiteConfig);
+                if (!_iotDataAccess.SaveSiteConfigDeltaCommand(siteConfigCommandString, dtVersion, EIoTCommand.SiteConfig))
+                    return false;
                 // The returned task is discarded, so this method does not wait for the app setting
                 // write, and exceptions from that task are not caught here.
                 _ = _dependentPluginObject.CentralDataStore.SaveAppSettingValueAsync(EAppSetting.LastSiteConfigValidatedTime, cmdTime.ToString(), syncSave: false);

@@ -62,7 +62,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DataStore
         /// <summary>
         /// To stop inprogress command
         /// </summary>
-        void StopInProgressCommand(bool isWaitingForEvent);
+        void StopInProgressCommand(bool isWaitingForEvent = false);
 
         /// <summary>
         /// To check pending commands available

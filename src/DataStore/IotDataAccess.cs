@@ -101,7 +101,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DataStore
                         // When no unfinished row exists, the first finished row is removed here so
                         // the table does not keep growing with completed jobs.
                         var cmdInfo = inProgressCommands.FirstOrDefault(x => x.Status == RemoteScanStatus.Completed.ToString() 
-                        || x.Status != RemoteScanStatus.Failed.ToString());
+                        || x.Status == RemoteScanStatus.Failed.ToString());
 
                         if (cmdInfo != null)
                         {

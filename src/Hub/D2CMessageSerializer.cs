@@ -78,8 +78,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
         /// </summary>
         public static dynamic DeSerializeD2CMessage(string commandString, IotCommandType commandType)
         {
-            // IotCommandType.none and empty input return null before any parsing happens.
-            if (string.IsNullOrEmpty(commandString) || commandType == IotCommandType.none)
+            // IotCommandType.None and empty input return null before any parsing happens.
+            if (string.IsNullOrEmpty(commandString) || commandType == IotCommandType.None)
             {
                 return null;
             }

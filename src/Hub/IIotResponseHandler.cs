@@ -25,7 +25,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
         /// <summary>
         /// To send Remote commands Warning scenarios to IoT cloud to update reported properties and telemetry message in Td
         /// </summary>
-        void SendTelemetryMessage(RemoteCommandInfo commandInfo, string fileToken, Dictionary<string, object> cmdDetails, string caseNumber, string errorCode = null);
+        void SendTelemetryMessage(RemoteCommandInfo commandInfo, string fileToken, Dictionary<string, object> cmdDetails, string caseNumber = null, string errorCode = null);
 
         /// <summary>
         /// To send Remote commands Error execution status to IoT cloud to update reported properties in Td

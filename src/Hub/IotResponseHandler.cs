@@ -157,7 +157,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
         /// <summary>
         /// Sends the result telemetry only; the twin's reported property is not changed here.
         /// </summary>
-        public void SendTelemetryMessage(RemoteCommandInfo commandInfo, string fileToken, Dictionary<string, object> cmdDetails, string caseNumber, string errorCode = null)
+        public void SendTelemetryMessage(RemoteCommandInfo commandInfo, string fileToken, Dictionary<string, object> cmdDetails, string caseNumber = null, string errorCode = null)
         {
             try
             {

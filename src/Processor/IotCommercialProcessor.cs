@@ -260,7 +260,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Processor
                     //resetting  In-Progress Command Retry count to allow processing of TD Task after that continue to display notifications
                     if (_iotDataAccess.GetInProgressCommand().RetryCount >= 2)
                     {
-                        _iotDataAccess.UpdateInProgressCommandRetryCount(shouldReset: true);
+                        _iotDataAccess.UpdateInProgressCommandRetryCount(isResetRetryCount: true);
                     }
                     //Process the notifications and get the behavior selected by user
                     var notificationBehavior = _dependentPluginObject.NotificationManager.ProcessNotificationAsync(ENotificationName.DriverInstalltionAcPowerRequired, commandInfo.Cmd.ToString()).GetAsyncResult();

@@ -8,10 +8,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
     public interface IIotScanProgressHelper
     {
         /// <summary>
-        /// To initialise total segment used for reporting progress
+        /// To initialise the segments used for reporting progress
         /// </summary>
-        /// <param name="totalSegment">Specifies number of segments</param>
-        void InitializeMessageSegment(int totalSegment);
+        /// <param name="progressLevel">Specifies the progress already reached</param>
+        void InitializeMessageSegment(int progressLevel = 0);
 
         /// <summary>
         /// Decides whether progress should be sent to cloud or not

@@ -33,14 +33,22 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
         {
             // A negative or zero count produces an empty list, so the helper never reports
             // progress.
-            InitializeMessageSegment(totalSegment);
+            InitializeMessageSegment(totalSegment, 0);
         }
 
         /// <summary>
         /// This method will Initialize the require segment
         /// </summary>
-        /// <param name="totalSegment">Total number of segment</param>
-        public void InitializeMessageSegment(int totalSegment)
+        /// <param name="progressLevel">Progress already reached; only the segments above it are reported</param>
+        public void InitializeMessageSegment(int progressLevel = 0)
+        {
+            InitializeMessageSegment(TotalMessageSegment, progressLevel);
+        }
+
+        /// <summary>
+        /// Builds the segments of the given count that lie above the given progress level
+        /// </summary>
+        private void InitializeMessageSegment(int totalSegment, int progressLevel)
         {
             Logger.Info("Initializing Message Segment object");
             // The list is replaced rather than cleared, so calling this again restarts reporting
@@ -52,6 +60,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                 // limits are 33, 66 and 99. With more than 100 segments, the step is 0, so every
                 // limit is 0.
                 int maxValue = (100 / totalSegment) * segmentIndex;
+                if (maxValue <= progressLevel)
+                    continue;
                 _segmentList.Add(
                     new MessageSegment
                     {

@@ -398,7 +398,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                 strErrCode = IotCodeInformation.InvalidPupRemoval.Code;
             }
 
-            _iotResponseHandler.SendTelemetryMessage(commandInfo, strFusId, dataDictionary, errCode: strErrCode);
+            _iotResponseHandler.SendTelemetryMessage(commandInfo, strFusId, dataDictionary, errorCode: strErrCode);
 
             // Cleanup runs last, so the next scan starts with cleared flags and no cached FixPup
             // data.

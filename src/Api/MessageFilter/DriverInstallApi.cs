@@ -373,7 +373,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
         private void SendTelemetryMessage(RemoteCommandInfo? commandInfo, Dictionary<string, object> details,
             DriverUpdateProgressResponse? scanResponse, MessageResponse message)
         {
-            string errorCode = ScanErrorCode.SuccessCode.Code;
+            string errorCode = SuccessCode.Code;
             // The upload result and the token are judged together: a reported upload with no token
             // counts as an upload failure.
             var isFileUploaded = _iotFileUploadManager.TryUploadClickFeed(commandInfo, out var fusDetails);
@@ -443,7 +443,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
 
             // An upload failure replaces only a success code; an error code passed in, such as a
             // cancellation, is kept.
-            if (errorCode == ScanErrorCode.SuccessCode.Code && String.IsNullOrEmpty(scanFileToken) && isFileUploaded == true)
+            if (errorCode == SuccessCode.Code && String.IsNullOrEmpty(scanFileToken) && isFileUploaded == true)
             {
                 errorCode = UploadFailedCode.Code;
             }

@@ -84,7 +84,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
             {
                 // A SystemInformation response only refreshes the cached enumeration data and
                 // never reaches the command flow below.
-                if (message.ResponseData is SystemInformation systemInformation)
+                if (message.ResponseData is Torritix.DordeTor.Client.DomainModel.HardwareDiags.SystemInformation systemInformation)
                 {
                     HardwareDiagsUtility.CachedEnumerationData = new EnumerationData()
                     {

@@ -147,7 +147,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
 
         private void UpdateInprogressCommandStatus(long? dtVersion)
         {
-            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Complete);
+            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
             _iotDataAccess.UpdateIotCommandState(EIoTCommand.CommercialDtc, dtVersion, EIoTCommand.CommercialDtc.ToString());
         }
         #endregion Override Functions

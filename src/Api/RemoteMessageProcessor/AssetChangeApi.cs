@@ -47,6 +47,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 // The returned task is not awaited, so failures inside it are not caught here and
                 // success is logged before it finishes.
                 _dependentPluginObject.RegistrationManager.GetAssetDeviceDetailsAsync();
+                _iotDataAccess.UpdateIotCommandState(inProgressIoTCommand.CommandType, inProgressIoTCommand.DtVersion, assetAssetChange.regDt.ToString(), false);
 
                 Logger.Info("Successfully Processed AssetDetails iot push");
             }

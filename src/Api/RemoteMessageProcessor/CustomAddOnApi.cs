@@ -59,12 +59,11 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 foreach (var id in customAddonCommand.Id)
                 {
                     // An add-on runs when it has no processed record, or when its record's
-                    // CreatedDate is earlier than now shifted by the window. For example, with a
-                    // window of 24, a record must be older than the timestamp 24 hours from now,
-                    // so the outcome depends on the sign of the policy value.
+                    // CreatedDate is older than the window. For example, with a window of 24, a
+                    // record must be older than 24 hours.
                     if ((_iotDataAccess.GetProcessedCommand(DomainModel.EIoTCommand.customAddOn, id) == null) ||
                      (_iotDataAccess.GetProcessedCommand(DomainModel.EIoTCommand.customAddOn, id).CreatedDate <
-                      DateTime.Now.AddHours(customAddonTimeOut).ToUnixTimeStamp()))
+                      DateTime.Now.AddHours(-customAddonTimeOut).ToUnixTimeStamp()))
                     {
                         addonsToProcess.Add(id);
                     }

@@ -172,7 +172,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
 
             // Started is sent only after every validation has passed. Failed checks report their
             // own codes and never report Started.
-            _iotResponseHandler.SendStatusMessage(remoteCommand.Cmd, RemoteScanStatus.Started, remoteCommand: remoteCommand);
+            _iotResponseHandler.SendStatusMessage(remoteCommand.Cmd, RemoteScanStatus.Started, commandInfo: remoteCommand);
 
             // A TD-originated command with remote action disabled runs at once, with no user
             // prompt.

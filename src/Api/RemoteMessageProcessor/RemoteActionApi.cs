@@ -550,7 +550,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             // Marks this msgId and DtVersion as last executed; IsSprinklrReminderCommand and
             // ReminderEventForSprinklr both match on this record to treat the replay as a reminder
             // and not a fresh request.
-            _iotDataAccess.UpdateIotCommandState(EIoTCommand.RemoteAction, commandInfo.DtVersion, commandInfo.msgId, isLastExecuted: true);
+            _iotDataAccess.UpdateIotCommandState(EIoTCommand.RemoteAction, commandInfo.DtVersion, commandInfo.msgId, isNotificationShown: true);
             // The in-progress command is captured before its status is set to Invalid below, so
             // the reminder later replays the original command text, DtVersion, type and priority.
             sprinklrReminderCmd = _iotDataAccess.GetInProgressCommand();

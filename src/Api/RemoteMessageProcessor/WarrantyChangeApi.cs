@@ -36,7 +36,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 InProgressCommand currentCommand = _iotDataAccess.GetInProgressCommand();
 
                 // With no in-progress command there is nothing to process; the finally block still
-                // marks the in-progress status Complete.
+                // marks the in-progress status Completed.
                 if (currentCommand == null)
                 {
                     return;
@@ -68,7 +68,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             {
                 // Runs on every path, including the early returns, so the command queue is never
                 // left stuck in progress.
-                _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Complete);
+                _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
             }
         }
 
