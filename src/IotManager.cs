@@ -83,6 +83,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
                     return;
                 }
                 bool isInitialized = _iotHubBroker.InitializeAsync(this, secureConnectionString).GetAwaiter().GetResult();
+                // A failed start has disposed the previous connection too.
+                IsDeviceConnected &= isInitialized;
                 Logger.Info($"IOT connection initialized: {isInitialized}");
             }
             catch (Exception ex)
