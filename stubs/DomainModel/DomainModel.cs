@@ -47,7 +47,7 @@ namespace Torritix.DordeTor.Client.DomainModel
     public enum EClientSource { Plugin }
     public enum EFeatureSettingKeys { IotCommercialCommandExpiryPeriod, MaxHoursQueryOnDemand, SprinklrChannels }
     public enum ELaunchContext { DriverScan, Plugin, Seamless, Service, StandaloneScanner, ToastNotification }
-    public enum EProjectType { Consumer }
+    public enum EProjectType { Consumer, Commercial }
     public enum PrimaryTriggerCondition
     {
         EventLog, IdleState, OnNetworkConnectedChange, Time, TimeInterval, Timer, Weather,

@@ -80,11 +80,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     if(string.Equals(file[0],"DordeTorConfiguration.cab",StringComparison.InvariantCultureIgnoreCase))
                     {
                         // The key at index 1 prevents downloading the same package version twice;
-                        // the state is recorded even when the download returns false.
+                        // the state is recorded once the download succeeds, so a retry downloads again.
                         if (!_iotDataAccess.IsCommandAlreadyProcessed(inProgressIoTCommand.CommandType, file[1]))
                         {
                             isDcuConfigurationDownloaded = _dependentPluginObject.PolicyManager.UpdateConfigurationFilesAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                            _iotDataAccess.UpdateIotCommandState(inProgressIoTCommand.CommandType,
+                            if (isDcuConfigurationDownloaded)
+                                _iotDataAccess.UpdateIotCommandState(inProgressIoTCommand.CommandType,
                                 inProgressIoTCommand.DtVersion, file[1], false);
                         }
                     }

@@ -61,6 +61,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                                          remoteScanResponse,
                                          Convert.ToInt32(TimeSpan.FromMinutes(5).TotalMilliseconds),
                                          true);
+                // The command is done once the wait is armed, so the queue moves on.
+                _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
             }
             catch (Exception ex)
             {
