@@ -378,11 +378,6 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                     break;
             }
 
-            _iotResponseHandler.SendStatusMessage(commandInfo.Cmd,
-                                                  RemoteScanStatus.Completed,
-                                                  100,
-                                                  commandInfo);
-
             //send telemetry message status to Send message response handler
             string strErrCode = string.Empty;
             // The upload error code applies only when an upload was attempted but returned no
@@ -399,6 +394,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
             }
 
             _iotResponseHandler.SendTelemetryMessage(commandInfo, strFusId, dataDictionary, errorCode: strErrCode);
+            _iotResponseHandler.SendStatusMessage(commandInfo.Cmd,
+                                                  RemoteScanStatus.Completed,
+                                                  100,
+                                                  commandInfo);
 
             // Cleanup runs last, so the next scan starts with cleared flags and no cached FixPup
             // data.

@@ -187,8 +187,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
             {
                 createdDateTime = unixStart.AddMilliseconds(remoteCommand).ToLocalTime();
             }
-            // When the setting is missing or zero, the interval is 0 minutes, so any creation time
-            // in the past or present counts as expired.
+            // When the setting is missing or zero, the interval is the 30-day default.
             int configInterval = GetTdDeadCommandTimeoutInMinutes();
             // The comparison is inclusive: a command exactly configInterval minutes old is already
             // expired.
@@ -804,9 +803,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
         /// <returns>system time</returns>
         public int GetTdDeadCommandTimeoutInMinutes()
         {
-            // When the setting is missing or "0", this returns 0, which makes IsCommandTimeOut
-            // treat every command as expired.
-            int option = default;
+            // When the setting is missing or "0", this returns the default of 43200 minutes.
+            int option = DomainModel.IotConstants.TdDeadCommandTimeoutInMinutes;
             string iotDeadCommandValue = this._dependentPluginObject.CentralDataStore.GetAppSettingsValueAsync(EAppSetting.RemoteActionCommandExpiryInterval).GetAsyncResult();
             // Convert.ToInt32 throws FormatException or OverflowException on a non-numeric or
             // out-of-range setting, and nothing here catches it.

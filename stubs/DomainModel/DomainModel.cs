@@ -16,13 +16,13 @@ namespace Torritix.DordeTor.Client.DomainModel
     {
         Unknown, Ats, COMMERCIAL_DTC, CommercialDtc, CommonScanStarUp, DirectToClient, EventBased, External_app,
         IOT, MDM, OnDemand, Other, PPID, PuppyToClient, RemoteVirusScanCron, Scheduled, SelfInitiatedCD, Sprinklr,
-        TD, Technical_Direct, UI, CTK = Sprinklr
+        TD = PuppyToClient, Technical_Direct = PuppyToClient, UI = 20, CTK = Sprinklr // the TD source: the twin sends PuppyToClient, the handlers test TD / Technical_Direct
     }
     public enum RemoteScanCommand
     {
         Undefined = 0, AvScan, bScan, BulkCollection, CheckDriverCatalog, COMMERCIAL_SCAN, CommercialDtc,
         CommonUpdatesScan, CustomCatalog, DiskCleanup, DownloadDriver, Security = 11, driverCheck = 12,
-        driverDetails, DriverPack, DrvCat, drvCat, DrvCatRemoteInstallation, FixPupScan, GetAll_ScanDecompress,
+        driverDetails, DriverPack = driverDetails, DrvCat = 15, drvCat, DrvCatRemoteInstallation, FixPupScan, GetAll_ScanDecompress,
         HardwareRemediation, HardwareScan, HighPerformace, Hwscan, IndevicePASearch, Install, NetworkOptimizer,
         PupRemoval, Scan_DriverCatalog, Scan_InventoryCollector, Scan_SmdDriverCatalog, Scan_SysInfoAndInventory,
         Scan_SystemInformation, ScanAndUpload, ScheduledInstall, SystemRestore, ThreatDefenseScan,

@@ -22,12 +22,15 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     }
     public enum EPrerequisiteType
     {
-        Admin, All, AssetNotRegistered, ConflictingApps, ConnectionSpeedNotSufficient, Count, CriticalAlertFlag,
-        DMAQuietMode, FeatureNotEnabled, Internet, IotlaunchDrvInsAgentAsUser, NotificationFlag,
-        NotificationNotShownSystemNotificationTurnedOff, NotProcessed, Preference, ProductNotValidForTd,
-        RemoteActionDisabled, SCGAssetDeRegistered, SecondaryPrerequisitesFailed,
-        SuspendNotificationsPowerManagerPolicyEnabled, TdAssetAlreadyDeRegistered, TdCriticalAlertexist,
-        TdIotCmdExpired, TdIsOptimizeSupport, TdServerTriggered, UIBusy, UIOpenFlag, UIIsBusy = UIBusy
+        Admin, All, AssetNotRegistered, ConflictingApps, ConnectionSpeedNotSufficient, Count, Internet,
+        IotlaunchDrvInsAgentAsUser, NotificationNotShownSystemNotificationTurnedOff, NotProcessed, Preference,
+        ProductNotValidForTd, SecondaryPrerequisitesFailed, SuspendNotificationsPowerManagerPolicyEnabled,
+        TdAssetAlreadyDeRegistered, TdCriticalAlertexist, TdIotCmdExpired, TdIsOptimizeSupport, TdServerTriggered,
+        UIBusy, UIIsBusy = UIBusy,
+        // The TD prerequisite check returns the Td* names; PassiveTdScanApi switches on these.
+        DMAQuietMode = TdIotCmdExpired, SCGAssetDeRegistered = TdAssetAlreadyDeRegistered, UIOpenFlag = UIBusy,
+        FeatureNotEnabled = TdIsOptimizeSupport, RemoteActionDisabled = TdIsOptimizeSupport,
+        CriticalAlertFlag = TdCriticalAlertexist, NotificationFlag = TdServerTriggered
     }
     public enum IotCaseCreationStatus { CaseNumberNotFound, CreationCancelled, CreationFailed, CreationSucceeded }
     public enum PassiveNotificationAgentEventType

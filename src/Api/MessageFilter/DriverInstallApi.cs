@@ -388,8 +388,6 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
             }
             else //no need to pass remoteCommandStatus if errorinfo is present
             {
-                _iotResponseHandler.SendStatusMessage(RemoteScanCommand.Install, RemoteScanStatus.Completed, message.Progress, commandInfo);                
-                _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
                 details = IotUtility.AddingDriverDetailsInTelemetryMessage(details, scanResponse, commandInfo);
                 // If not-applicable drivers were found, the install is reported with the unknown
                 // error code even though its status is Completed.
@@ -398,6 +396,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                     errorCode = UnknownErrorCode.Code;
                 }
                 _iotResponseHandler.SendTelemetryMessage(commandInfo, scanFileToken, details, null, errorCode);
+                _iotResponseHandler.SendStatusMessage(RemoteScanCommand.Install, RemoteScanStatus.Completed, message.Progress, commandInfo);                
+                _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
                 _ioTEventHandlers.DeregisterDriverScanProgressMessage();
             }
 

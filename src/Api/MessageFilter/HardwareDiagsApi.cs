@@ -236,8 +236,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                 else
                 {
                     Logger.Info("RemoteAction - Hardware Scan Completed, Result details: " + JsonSerializer.Serialize(resultDetails) + " ");
-                    _iotResponseHandler.SendStatusMessage(RemoteScanCommand.HardwareScan, RemoteScanStatus.Completed, 100, commandInfo);
                     _iotResponseHandler.SendTelemetryMessage(commandInfo, diagId, resultDetails);
+                    _iotResponseHandler.SendStatusMessage(RemoteScanCommand.HardwareScan, RemoteScanStatus.Completed, 100, commandInfo);
                 }
                 // Storage runs after reporting either way; any exception it rethrows is caught and
                 // logged just below.
