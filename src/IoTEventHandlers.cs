@@ -230,13 +230,13 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
                 {
                     return isScanTriggered;
                 }
-                // The prerequisite scan runs only for event-triggered DriverPack commands; every
+                // The prerequisite scan runs only for event-triggered driverDetails commands; every
                 // other command returns false and is handled without a scan.
                 if (commandInfo.src != RemoteActionTriggerdSource.EventBased)
                 {
                     return isScanTriggered;
                 }
-                if (commandInfo.Cmd != RemoteScanCommand.DriverPack)
+                if (commandInfo.Cmd != RemoteScanCommand.driverDetails)
                 {
                     return isScanTriggered;
                 }

@@ -21,12 +21,13 @@ namespace Torritix.DordeTor.Client.DomainModel
     public enum RemoteScanCommand
     {
         Undefined = 0, AvScan, bScan, BulkCollection, CheckDriverCatalog, COMMERCIAL_SCAN, CommercialDtc,
-        CommonUpdatesScan, CustomCatalog, DiskCleanup, DownloadDriver, Security = 11, driverCheck = 12,
-        driverDetails, DriverPack = driverDetails, DrvCat = 15, drvCat, DrvCatRemoteInstallation, FixPupScan, GetAll_ScanDecompress,
+        CommonUpdatesScan, CustomCatalog = DrvCat, DiskCleanup = 9, DownloadDriver, Security = 11, driverCheck = 12,
+        driverDetails, DriverPack, DrvCat, drvCat, DrvCatRemoteInstallation, FixPupScan, GetAll_ScanDecompress,
         HardwareRemediation, HardwareScan, HighPerformace, Hwscan, IndevicePASearch, Install, NetworkOptimizer,
         PupRemoval, Scan_DriverCatalog, Scan_InventoryCollector, Scan_SmdDriverCatalog, Scan_SysInfoAndInventory,
         Scan_SystemInformation, ScanAndUpload, ScheduledInstall, SystemRestore, ThreatDefenseScan,
-        TriggerAndInstall, TriggerScan, hwRemediation = HardwareRemediation // declared last so ToString() gives "hwRemediation" (router id)
+        TriggerAndInstall = driverDetails, TriggerScan = driverCheck, // PassiveTdScanApi's names for IotPlugin's driver commands
+        hwRemediation = HardwareRemediation // declared last so ToString() gives "hwRemediation" (router id)
     }
     public enum RemoteScanStatus
     {

@@ -82,7 +82,7 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
         InProgress, NotificationNotShownDsomNotValid, NotPerformedAsValidRestorePointNotFound,
         SystemRebootScheduled, SystemRestoreNotificationShownToUser, TargetRestorePointNotAvailable
     }
-    public enum UserNotificationState { BusyMode, Presentation, PresentationMode, Quiet }
+    public enum UserNotificationState { AcceptsNotifications, BusyMode, Presentation, PresentationMode, Quiet } // first: the stand-in's default state is a user who accepts notifications
     public enum WindowsNotificationState
     {
         AlwaysQuietMode, Idle, NotificationsDisable, OpeningFullScreenViaDirect3dExclusivefullscreenApp,
