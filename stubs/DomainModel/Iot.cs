@@ -53,7 +53,7 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     public enum ECentralDataStoreEvents { ConnectionString, ServiceTag, WarrantyInfo }
     public enum EDebugLogType { Api, pclog }
     public enum EDiagnosticFlowType { StartDiagnostics }
-    public enum EDriverInstallationStatus { Downloaded, Failure }
+    public enum EDriverInstallationStatus { Completed, Downloaded, Failure } // first: the stand-in's final responses carry a finished stage
     public enum EDriverOperationCategory { Download, Install }
     public enum EDriverUpdateErrorCode
     {
