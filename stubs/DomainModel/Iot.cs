@@ -273,7 +273,7 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
 
     public static class EventConstants
     {
-        public const string SystemRestoreInitiate = "SystemRestoreInitiate";
+        public const string SystemRestoreInitiate = "SystemRestoreInitiateEvent";
         public const string PassiveScanQueuedCommandProcessEvent = "PassiveScanQueuedCommandProcessEvent";
     }
 
