@@ -61,7 +61,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 			{
 				string asyncResult = _dependentPluginObject.CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.IsDeRegistered).GetAsyncResult();
 				Logger.Info("Td device de-registration status: " + asyncResult);
-				return !asyncResult.EqualsIgnoreCase("true");
+				return asyncResult.EqualsIgnoreCase("true");
 			}
 		}
 		public bool TdCriticalAlertExist
