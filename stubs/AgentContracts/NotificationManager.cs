@@ -20,6 +20,8 @@ namespace Torritix.DordeTor.Client.AgentContracts
         public bool WindowsNotificationsEnabled { get; set; } = true;
         /// <summary>Whether a processed notification counts as shown to the user.</summary>
         public bool ShownToUser { get; set; } = true;
+        /// <summary>The notification state answered with a processed notification (a WindowsNotificationState value).</summary>
+        public int NotificationState { get; set; }
 
         public Task<bool> DeleteNotificationAsync(ENotificationName notificationName, string source = null)
         {
@@ -54,7 +56,7 @@ namespace Torritix.DordeTor.Client.AgentContracts
         public Task<NotificationBehavior> ProcessNotificationAsync(ENotificationName notificationName, string source)
         {
             Record(nameof(ProcessNotificationAsync), notificationName, source);
-            return Task.FromResult(new NotificationBehavior { IsShownToUser = ShownToUser });
+            return Task.FromResult(new NotificationBehavior { IsShownToUser = ShownToUser, NotificationState = NotificationState });
         }
 
         public Task<bool> UpdateWacNotificationStatusAsync(ENotificationName notificationName, ENotificationStatus status, string source)

@@ -83,8 +83,8 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     public enum UserNotificationState { BusyMode, Presentation, PresentationMode, Quiet }
     public enum WindowsNotificationState
     {
-        AlwaysQuietMode, Idle, NotificationsDisable, OpeningFullScreenViaDirect3dExclusivefullscreenApp,
-        PreSpecifiedTimeNotPresent, QuietHourMode, QuietTimeNotPresent, ScreenProjection
+        AlwaysQuietMode = 9, Idle = 1, NotificationsDisable = 12, OpeningFullScreenViaDirect3dExclusivefullscreenApp = 3,
+        PreSpecifiedTimeNotPresent = 4, QuietHourMode = 6, QuietTimeNotPresent = 8, ScreenProjection = 2
     }
 
     public class RemoteCommandInfo
