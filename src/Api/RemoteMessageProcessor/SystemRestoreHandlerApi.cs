@@ -314,7 +314,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     // job is scheduled; if scheduling throws, the count stays incremented and the
                     // catch falls into the retry path.
                     _iotDataAccess.UpdateInProgressCommandRetryCount();
-                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, dataStoreInProgressCommand.Command, dataStoreInProgressCommand.DtVersion);
+                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, IotReportingSources.SYSTEM_RESTORE, dataStoreInProgressCommand.DtVersion);
                     RegisterRunLaterSchedulerForSystemRestore();
                 }
                 else
@@ -440,7 +440,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                         $"| Total Retry Allowed : {ConfigurePollingInterval.RetryAllowCount}");
 
                     _iotDataAccess.UpdateInProgressCommandRetryCount();
-                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, dataStoreInProgressCommand.Command, dataStoreInProgressCommand.DtVersion);
+                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, IotReportingSources.SYSTEM_RESTORE, dataStoreInProgressCommand.DtVersion);
 
                     var schedulerConfig = new SchedulerConfiguration()
                     {
