@@ -65,7 +65,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 });
                 // Records the local failure on the stored command, so it is not left in its
                 // earlier state.
-                _iotDataAccess?.UpdateInProgressCommandStatus(RemoteScanStatus.LocalExecutionError);
+                _iotDataAccess?.UpdateInProgressCommandStatus(RemoteScanStatus.Failed);
             }
         }
     }

@@ -352,7 +352,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     return;
                 }
 
-                _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Cancle);
+                _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
             }
             catch (Exception ex)
             {
@@ -409,7 +409,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
 
             var systemRestoreStatus = GenerateSystemRestoreReported(systemRestoreCommand.Source, errorCode.Code.ConvertToInt());
             _iotResponseHandler.SendSystemRestoreStatusToIOT(systemRestoreStatus);
-            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Cancle);
+            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
         }
 
         /// <summary>
@@ -676,10 +676,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
         /// <param name="reportedMessage">SystemRestoreReported instance</param>
         private void SendErrorResponse(SystemRestoreReported reportedMessage)
         {
-            // Every error response also marks the in-progress command as Cancle, so a reported
+            // Every error response also marks the in-progress command as Failed, so a reported
             // error always ends the command locally.
             _iotResponseHandler.SendSystemRestoreStatusToIOT(reportedMessage);
-            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Cancle);
+            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
         }
         /// <summary>
         /// Method to raise System Restore Event after defer timeout
