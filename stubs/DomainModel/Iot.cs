@@ -22,7 +22,7 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     }
     public enum EPrerequisiteType
     {
-        Admin, All, AssetNotRegistered, ConflictingApps, ConnectionSpeedNotSufficient, Count, Internet,
+        Admin, All, ConflictingApps, ConnectionSpeedNotSufficient, Internet,
         IotlaunchDrvInsAgentAsUser, NotificationNotShownSystemNotificationTurnedOff, NotProcessed, Preference,
         ProductNotValidForTd, SecondaryPrerequisitesFailed, SuspendNotificationsPowerManagerPolicyEnabled,
         TdAssetAlreadyDeRegistered, TdCriticalAlertexist, TdIotCmdExpired, TdIsOptimizeSupport, TdServerTriggered,
@@ -30,7 +30,9 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
         // The TD prerequisite check returns the Td* names; PassiveTdScanApi switches on these.
         DMAQuietMode = TdIotCmdExpired, SCGAssetDeRegistered = TdAssetAlreadyDeRegistered, UIOpenFlag = UIBusy,
         FeatureNotEnabled = TdIsOptimizeSupport, RemoteActionDisabled = TdIsOptimizeSupport,
-        CriticalAlertFlag = TdCriticalAlertexist, NotificationFlag = TdServerTriggered
+        CriticalAlertFlag = TdCriticalAlertexist, NotificationFlag = TdServerTriggered,
+        // SystemRestoreHandlerApi switches on these.
+        AssetNotRegistered = TdAssetAlreadyDeRegistered, Count = TdServerTriggered
     }
     public enum IotCaseCreationStatus { CaseNumberNotFound, CreationCancelled, CreationFailed, CreationSucceeded }
     public enum PassiveNotificationAgentEventType
@@ -85,8 +87,8 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     public enum UserNotificationState { AcceptsNotifications, BusyMode, Presentation, PresentationMode, Quiet } // first: the stand-in's default state is a user who accepts notifications
     public enum WindowsNotificationState
     {
-        AlwaysQuietMode, Idle, NotificationsDisable, OpeningFullScreenViaDirect3dExclusivefullscreenApp,
-        PreSpecifiedTimeNotPresent, QuietHourMode, QuietTimeNotPresent, ScreenProjection
+        AlwaysQuietMode = 9, Idle = 1, NotificationsDisable = 12, OpeningFullScreenViaDirect3dExclusivefullscreenApp = 3,
+        PreSpecifiedTimeNotPresent = 4, QuietHourMode = 6, QuietTimeNotPresent = 8, ScreenProjection = 2
     }
 
     public class RemoteCommandInfo
@@ -276,7 +278,7 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
 
     public static class EventConstants
     {
-        public const string SystemRestoreInitiate = "SystemRestoreInitiate";
+        public const string SystemRestoreInitiate = "SystemRestoreInitiateEvent";
         public const string PassiveScanQueuedCommandProcessEvent = "PassiveScanQueuedCommandProcessEvent";
     }
 

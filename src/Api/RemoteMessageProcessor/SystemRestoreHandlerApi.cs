@@ -314,7 +314,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     // job is scheduled; if scheduling throws, the count stays incremented and the
                     // catch falls into the retry path.
                     _iotDataAccess.UpdateInProgressCommandRetryCount();
-                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, dataStoreInProgressCommand.Command, dataStoreInProgressCommand.DtVersion);
+                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, IotReportingSources.SYSTEM_RESTORE, dataStoreInProgressCommand.DtVersion);
                     RegisterRunLaterSchedulerForSystemRestore();
                 }
                 else
@@ -352,7 +352,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     return;
                 }
 
-                _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Cancle);
+                _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
             }
             catch (Exception ex)
             {
@@ -409,7 +409,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
 
             var systemRestoreStatus = GenerateSystemRestoreReported(systemRestoreCommand.Source, errorCode.Code.ConvertToInt());
             _iotResponseHandler.SendSystemRestoreStatusToIOT(systemRestoreStatus);
-            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Cancle);
+            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
         }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                         $"| Total Retry Allowed : {ConfigurePollingInterval.RetryAllowCount}");
 
                     _iotDataAccess.UpdateInProgressCommandRetryCount();
-                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, dataStoreInProgressCommand.Command, dataStoreInProgressCommand.DtVersion);
+                    _iotDataAccess.DeleteCommandState(dataStoreInProgressCommand.CommandType, IotReportingSources.SYSTEM_RESTORE, dataStoreInProgressCommand.DtVersion);
 
                     var schedulerConfig = new SchedulerConfiguration()
                     {
@@ -676,10 +676,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
         /// <param name="reportedMessage">SystemRestoreReported instance</param>
         private void SendErrorResponse(SystemRestoreReported reportedMessage)
         {
-            // Every error response also marks the in-progress command as Cancle, so a reported
+            // Every error response also marks the in-progress command as Failed, so a reported
             // error always ends the command locally.
             _iotResponseHandler.SendSystemRestoreStatusToIOT(reportedMessage);
-            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Cancle);
+            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
         }
         /// <summary>
         /// Method to raise System Restore Event after defer timeout
