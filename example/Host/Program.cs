@@ -70,7 +70,7 @@ static object Call(IotPlugin plugin, string name, string[] values)
     if (result is Task task)
     {
         task.GetAwaiter().GetResult();
-        result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result")?.GetValue(task) : null;
+        result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")?.GetValue(task) : null;
     }
     return result is System.Collections.IEnumerable list and not string ? string.Join(", ", list.Cast<object>()) : result;
 }
