@@ -7,7 +7,7 @@ using Torritix.Stubs;
 var host = new StandInHost(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "host.json"));
 var plugin = new IotPlugin(host.Agent);
 plugin.OnStartPlugin();
-Console.WriteLine("Started. Commands: desired FILE | c2d FILE | event NAME | call METHOD [ARGS] | reported | telemetry | wait SECONDS | quit");
+Console.WriteLine("Started. Commands: desired FILE | c2d FILE | message ID FILE | event NAME | call METHOD [ARGS] | reported | telemetry | wait SECONDS | quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -24,6 +24,9 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "c2d":
                 host.Device.SendCloudToDeviceMessage(File.ReadAllText(words[1]));
+                break;
+            case "message":
+                host.RemoteActionServer.AddMessage(words[1], File.ReadAllText(words[2]));
                 break;
             case "event":
                 host.Agent.RaiseEvent(words[1], host, new EventManagerArgs(null) { EventName = words[1] });
@@ -70,7 +73,7 @@ static object Call(IotPlugin plugin, string name, string[] values)
     if (result is Task task)
     {
         task.GetAwaiter().GetResult();
-        result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result")?.GetValue(task) : null;
+        result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")?.GetValue(task) : null;
     }
     return result is System.Collections.IEnumerable list and not string ? string.Join(", ", list.Cast<object>()) : result;
 }

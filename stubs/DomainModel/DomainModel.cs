@@ -14,8 +14,9 @@ namespace Torritix.DordeTor.Client.DomainModel
     public enum EServiceType { DataSanitization, HPAS, IOT_ActiveEngagement }
     public enum RemoteActionTriggerdSource
     {
+        // Scheduled is the COMMERCIAL_DTC value (parser stores one, CommercialDtcApi checks the other); SelfInitiatedCD = 16 keeps later values.
         Unknown, Ats, COMMERCIAL_DTC, CommercialDtc, CommonScanStarUp, DirectToClient, EventBased, External_app,
-        IOT, MDM, OnDemand, Other, PPID, PuppyToClient, RemoteVirusScanCron, Scheduled, SelfInitiatedCD, Sprinklr,
+        IOT, MDM, OnDemand, Other, PPID, PuppyToClient, RemoteVirusScanCron, Scheduled = COMMERCIAL_DTC, SelfInitiatedCD = 16, Sprinklr,
         TD, Technical_Direct, UI, CTK = Sprinklr
     }
     public enum RemoteScanCommand
