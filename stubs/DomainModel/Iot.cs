@@ -22,12 +22,13 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     }
     public enum EPrerequisiteType
     {
-        Admin, All, AssetNotRegistered, ConflictingApps, ConnectionSpeedNotSufficient, Count, CriticalAlertFlag,
+        All, AssetNotRegistered, ConflictingApps, ConnectionSpeedNotSufficient, Count, CriticalAlertFlag,
         DMAQuietMode, FeatureNotEnabled, Internet, IotlaunchDrvInsAgentAsUser, NotificationFlag,
-        NotificationNotShownSystemNotificationTurnedOff, NotProcessed, Preference, ProductNotValidForTd,
+        NotificationNotShownSystemNotificationTurnedOff, NotProcessed, ProductNotValidForTd,
         RemoteActionDisabled, SCGAssetDeRegistered, SecondaryPrerequisitesFailed,
         SuspendNotificationsPowerManagerPolicyEnabled, TdAssetAlreadyDeRegistered, TdCriticalAlertexist,
-        TdIotCmdExpired, TdIsOptimizeSupport, TdServerTriggered, UIBusy, UIOpenFlag, UIIsBusy = UIBusy
+        TdIotCmdExpired, TdIsOptimizeSupport, TdServerTriggered, UIBusy, UIOpenFlag, UIIsBusy = UIBusy,
+        Admin = IotlaunchDrvInsAgentAsUser, Preference = All
     }
     public enum IotCaseCreationStatus { CaseNumberNotFound, CreationCancelled, CreationFailed, CreationSucceeded }
     public enum PassiveNotificationAgentEventType
