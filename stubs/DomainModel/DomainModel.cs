@@ -31,11 +31,12 @@ namespace Torritix.DordeTor.Client.DomainModel
     public enum RemoteScanStatus
     {
         Undefined, AcceptedPendingUserInput, Cancelled, Cancle, Completed, Done, DownloadScanResultsSuccess, Failed,
-        FileDownloaded, hwRemediationCompleted, hwRemediationPending, Initiated, InProgress, Installing,
+        FileDownloaded, hwRemediationCompleted, hwRemediationPending, InProgress = 12, Installing,
         InstallInProgress, InstallScheduled, InternalProgress, Invalid, Irrelevant, LocalExecutionError, Pending,
         PostInstallConditionFailed, Processing, Progressing, PupRemovalProgressing, ReprovisioningTriggered,
         RequestFinished, RequestReceived, ScanCompleted, ScanCompletedWithError, Scheduled, SoftwareScanStarted,
-        Started, Success, TelemetrySent, Unknown, UserCancelled, Complete
+        Started, Success, TelemetrySent, Unknown, UserCancelled, Complete,
+        Initiated = Pending // the consent status the TnC page shows; values of the others unchanged
     }
     public enum EAppSetting
     {
