@@ -55,9 +55,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                 {
                     return;
                 }
-                // Only in-progress or cancelled remediation commands get a result; a cancelled
-                // command can still receive the case outcome.
-                if (commandInfo.Status != RemoteScanStatus.InProgress && commandInfo.Status != RemoteScanStatus.Cancelled)
+                // Only accepted (AcceptedPendingUserInput, the status the TnC acceptance leaves) or
+                // cancelled remediation commands get a result; a cancelled command can still
+                // receive the case outcome.
+                if (commandInfo.Status != RemoteScanStatus.AcceptedPendingUserInput && commandInfo.Status != RemoteScanStatus.Cancelled)
                 {
                     return;
                 }
