@@ -13,10 +13,10 @@ namespace Torritix.DordeTor.Client.AgentContracts
 
     public class FileUploadStandIn : StandInBase, IFileUpload
     {
-        private volatile bool _failNext;
+        private volatile string _failNext;
 
-        /// <summary>Test hook: the next upload answers without a token (upload failed).</summary>
-        public void FailNextUpload() => _failNext = true;
+        /// <summary>Test hook: the next upload fails with the given error number (no token, not UPLOAD_SUCCESS).</summary>
+        public void FailNextUpload(string errorNumber = "0") => _failNext = errorNumber;
 
         public Task<FusDetails> UploadClickFeedAsync(EUploadType uploadType) => Upload(nameof(UploadClickFeedAsync), uploadType);
         public Task<FusDetails> UploadCollectionsAsync(EUploadType uploadType) => Upload(nameof(UploadCollectionsAsync), uploadType);
@@ -25,9 +25,9 @@ namespace Torritix.DordeTor.Client.AgentContracts
         private Task<FusDetails> Upload(string method, object files)
         {
             Record(method, files);
-            bool fail = _failNext;
-            _failNext = false;
-            return Task.FromResult(fail ? new FusDetails() : new FusDetails { FusId = Guid.NewGuid().ToString() });
+            string fail = _failNext;
+            _failNext = null;
+            return Task.FromResult(fail != null ? new FusDetails { ErrorNumber = fail } : new FusDetails { FusId = Guid.NewGuid().ToString(), UploadStatus = EUploadStatus.UPLOAD_SUCCESS });
         }
     }
 }

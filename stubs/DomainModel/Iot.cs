@@ -72,7 +72,7 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     public enum ERestorePoint { StatusBadSeqNumber }
     public enum EScheulerJobEventName { CheckIotServiceStatus, IotOnNetworkConnectedChangeJob }
     public enum EUWPNotificationState { QuietMode }
-    public enum EUploadStatus { UPLOAD_SUCCESS }
+    public enum EUploadStatus { UPLOAD_SUCCESS = 1 } // not the default, so a FusDetails without a status is no success
     public enum NetworkStatus { Connected }
     public enum SiteConfigurationEvents { IOT_ConfigurationSaved }
     public enum SystemRestoreStatus
