@@ -144,6 +144,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     // with no acknowledgement.
                     if (_iotDataAccess.IsRemoteActionAlreadyProcessed(EIoTCommand.RemoteAction, commandInfo.DtVersion, commandInfo.msgId))
                         return;
+                    _iotDataAccess.UpdateIotCommandState(EIoTCommand.RemoteAction, commandInfo.DtVersion, commandInfo.msgId);
 
                     Logger.Info("Sending ack for RemoteAction upload colletion through reported properties");
                     // Pending is reported before the upload starts, so the cloud sees the
@@ -165,13 +166,13 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                         SendTelemetryMessageToDTCForFileUpload(fileUploadResult, commandInfo,
                             RemoteScanStatus.Complete, "100");
                         Logger.Info("Successfully processed RemoteAction upload colletion");
-                        _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Irrelevant);
+                        _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
                     }
                     else
                     {
                         Logger.Error("RemoteAction for file upload colletion failed.");
                         SendTelemetryMessageToDTCForFileUpload(fileUploadResult, commandInfo, RemoteScanStatus.Invalid);
-                        _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Invalid);
+                        _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Failed);
                     }
 
                 }
@@ -263,7 +264,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     if (obj.CreatedDate.ConvertToSystemDateTimeFromUnixTimeStamp().AddHours(6) > DateTime.Now)
                     {
                         Logger.Info("Remote Actions from VA is blocked for this user for now");
-                        _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Invalid);
+                        _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Failed);
                         return;
                     }
                 }
