@@ -22,8 +22,8 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     }
     public enum EPrerequisiteType
     {
-        Admin, All, ConflictingApps, ConnectionSpeedNotSufficient, Internet,
-        IotlaunchDrvInsAgentAsUser, NotificationNotShownSystemNotificationTurnedOff, NotProcessed, Preference,
+        All, ConflictingApps, ConnectionSpeedNotSufficient, Internet,
+        IotlaunchDrvInsAgentAsUser, NotificationNotShownSystemNotificationTurnedOff, NotProcessed,
         ProductNotValidForTd, SecondaryPrerequisitesFailed, SuspendNotificationsPowerManagerPolicyEnabled,
         TdAssetAlreadyDeRegistered, TdCriticalAlertexist, TdIotCmdExpired, TdIsOptimizeSupport, TdServerTriggered,
         UIBusy, UIIsBusy = UIBusy,
@@ -32,7 +32,9 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
         FeatureNotEnabled = TdIsOptimizeSupport, RemoteActionDisabled = TdIsOptimizeSupport,
         CriticalAlertFlag = TdCriticalAlertexist, NotificationFlag = TdServerTriggered,
         // SystemRestoreHandlerApi switches on these.
-        AssetNotRegistered = TdAssetAlreadyDeRegistered, Count = TdServerTriggered
+        AssetNotRegistered = TdAssetAlreadyDeRegistered, Count = TdServerTriggered,
+        // RemoteActionApi switches on these.
+        Admin = IotlaunchDrvInsAgentAsUser, Preference = All
     }
     public enum IotCaseCreationStatus { CaseNumberNotFound, CreationCancelled, CreationFailed, CreationSucceeded }
     public enum PassiveNotificationAgentEventType
@@ -76,7 +78,7 @@ namespace Torritix.DordeTor.Client.DomainModel.Iot
     public enum ERestorePoint { StatusBadSeqNumber }
     public enum EScheulerJobEventName { CheckIotServiceStatus, IotOnNetworkConnectedChangeJob }
     public enum EUWPNotificationState { QuietMode }
-    public enum EUploadStatus { UPLOAD_SUCCESS }
+    public enum EUploadStatus { UPLOAD_SUCCESS = 1 } // not the default, so a FusDetails without a status is no success
     public enum NetworkStatus { Connected }
     public enum SiteConfigurationEvents { IOT_ConfigurationSaved }
     public enum SystemRestoreStatus
