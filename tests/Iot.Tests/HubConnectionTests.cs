@@ -110,8 +110,10 @@ namespace Iot.Tests
             Assert.Equal("{}", _fixture.Device.ReportedProperties);
 
             _fixture.Host.Scheduler.Fire(Hourly);
-            Assert.True(Wait.Until(() => _fixture.Device.Telemetry.Count == 2));
-            Assert.Equal(new[] { "1", "2" }, _fixture.Device.Telemetry.Select(t => (string)JsonNode.Parse(t)["CommandResult"]["DtVersion"]));
+            // Only these two: a command left running by an earlier test may still report.
+            string[] sent() => _fixture.Device.Telemetry.Select(t => (string)JsonNode.Parse(t)["CommandResult"]?["DtVersion"]).Where(v => v is "1" or "2").ToArray();
+            Assert.True(Wait.Until(() => sent().Length == 2));
+            Assert.Equal(new[] { "1", "2" }, sent());
             Assert.NotNull(JsonNode.Parse(_fixture.Device.ReportedProperties)["sysRestore"]);
         }
     }

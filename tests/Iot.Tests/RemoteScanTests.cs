@@ -10,7 +10,7 @@ namespace Iot.Tests
 {
     /// <summary>Remote scans (PassiveTdScan) from the twin: initiate, execute, the scanners' final results and run-later.</summary>
     [Collection("plugin")]
-    public class RemoteScanTests
+    public class RemoteScanTests : IDisposable
     {
         private readonly PluginFixture _fixture;
 
@@ -19,6 +19,11 @@ namespace Iot.Tests
             _fixture = fixture;
             fixture.Reset();
             fixture.Host.DataStore.Preferences["TdRemoteConfigEnabled"] = "True";
+        }
+
+        public void Dispose()
+        {
+            _fixture.Host.DataStore.Preferences.Remove("TdRemoteConfigEnabled");
         }
 
         private CentralDataStore Store => _fixture.Host.DataStore;
