@@ -83,7 +83,8 @@ namespace Torritix.DordeTor.Client.AgentContracts
         public List<long> RestorePointUpdates { get; } = new();
         public CustomCatalogDetails CustomCatalog { get; set; }
         public List<AlertDetails> Alerts { get; } = new();
-        public List<AlertDetails> LastRecommendationBatch { get; } = new();
+        /// <summary>The last alert batch with recommendations; null answers null (no batch).</summary>
+        public List<AlertDetails> LastRecommendationBatch { get; set; } = new();
         public List<CaseDetails> Cases { get; } = new();
         public AntiVirus AntiVirusLatestScan { get; set; } = new();
         public List<PupGroup> PupGroups { get; } = new();
@@ -138,7 +139,7 @@ namespace Torritix.DordeTor.Client.AgentContracts
         public Task<CustomCatalogDetails> GetCustomCatalogDetailsAsync() => Locked(() => CustomCatalog);
         public Task<bool> UpdateCustomCatalogDetailsAsync(CustomCatalogDetails details) => Locked(() => { CustomCatalog = details; return true; });
         public Task<List<AlertDetails>> GetAlertDetailsAsync() => Locked(() => Alerts.ToList());
-        public Task<List<AlertDetails>> GetAlertsOfLastUpdatedBatchWithRecommendationAsync() => Locked(() => LastRecommendationBatch.ToList());
+        public Task<List<AlertDetails>> GetAlertsOfLastUpdatedBatchWithRecommendationAsync() => Locked(() => LastRecommendationBatch?.ToList());
         public Task<List<CaseDetails>> GetCaseDetailsAsync() => Locked(() => Cases.ToList());
         public Task<AntiVirus> GetAntiVirusLatestScanResultAsync() => Locked(() => AntiVirusLatestScan);
         public Task<List<PupGroup>> GetAntiVirusPupDetailsAsync(bool latestScan) => Locked(() => PupGroups.ToList());

@@ -210,7 +210,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                                                   .GetAwaiter()
                                                   .GetResult();
                         // Distinct statuses are joined with commas, so "A,A,B" collapses to "A,B".
-                        var RecommendationStatus = string.Join(",", alerts?.Select(x => x.AlertRecommendations.RecommendationStatus).Distinct());
+                        var RecommendationStatus = string.Join(",", alerts?.Select(x => x.AlertRecommendations.RecommendationStatus).Distinct() ?? []);
                         if (!string.IsNullOrWhiteSpace(RecommendationStatus))
                         {
                             resultDetails["Recommendation"] = RecommendationStatus;
