@@ -28,6 +28,9 @@ namespace Torritix.DordeTor.Client.AgentContracts
         public ERestorePoint LastRestoreStatus { get; set; }
         public CustomCatalogRetryCodes CustomCatalogStatus { get; set; } = CustomCatalogRetryCodes.CatalogDownloaded;
 
+        /// <summary>Test hook: raises a progress message through the progress event.</summary>
+        public void RaiseProgress(MessageResponse response) => DriverProgressChangedEvent?.Invoke(this, response);
+
         public Task ScanAsync(RequestDetails requestDetails, string sessionId, string guid = null, bool other = false, CatalogTypesForCustomXml catalogType = default)
         {
             Record(nameof(ScanAsync), requestDetails, sessionId, guid, other, catalogType);

@@ -16,6 +16,9 @@ namespace Torritix.DordeTor.Client.AgentContracts
     {
         public event EventHandler<MessageResponse> OnProgressChanged;
 
+        /// <summary>Test hook: raises a progress message through the progress event.</summary>
+        public void RaiseProgress(MessageResponse response) => OnProgressChanged?.Invoke(this, response);
+
         public Task RunTestAsync(RunTestRequest runTestRequest)
         {
             Record(nameof(RunTestAsync), runTestRequest);

@@ -1,0 +1,131 @@
+using System.Text.Json.Nodes;
+using Torritix.DordeTor.Client;
+using Torritix.DordeTor.Client.AgentContracts;
+using Torritix.DordeTor.Client.DiagsHelper;
+using Torritix.DordeTor.Client.DomainModel;
+using Torritix.DordeTor.Client.DomainModel.HardwareDiags;
+using Torritix.DordeTor.Client.DomainModel.Iot;
+using Torritix.DordeTor.Client.Plugin.Iot;
+using Torritix.DordeTor.Client.Plugin.Iot.Utility;
+using Xunit;
+
+namespace Iot.Tests
+{
+    /// <summary>Remote scans: progress throttling, error codes, upload failure, cancel and the failed hardware scan.</summary>
+    [Collection("plugin")]
+    public class RemoteScanErrorTests : IDisposable
+    {
+        private readonly PluginFixture _fixture;
+
+        public RemoteScanErrorTests(PluginFixture fixture)
+        {
+            _fixture = fixture;
+            fixture.Reset();
+            fixture.Host.DataStore.Preferences["TdRemoteConfigEnabled"] = "True";
+        }
+
+        public void Dispose()
+        {
+            _fixture.Host.DataStore.Preferences.Remove("TdRemoteConfigEnabled");
+            _fixture.Host.DriverManager.ProgressDelayMs = _fixture.Host.HardwareDiagnostics.ProgressDelayMs = _fixture.Host.SreDiagnostics.ProgressDelayMs = 200;
+        }
+
+        private JsonNode Reported => JsonNode.Parse(_fixture.Device.ReportedProperties)["RemoteAction"];
+
+        private JsonNode Result => _fixture.Device.Telemetry.Select(t => JsonNode.Parse(t)["CommandResult"]).LastOrDefault();
+
+        /// <summary>Sends a TD command and waits for the scanner call; answers the request the plug-in gave.</summary>
+        private RequestDetails Start(StandInBase scanner, string method, RemoteScanCommand cmd)
+        {
+            int calls = scanner.Calls.Count(c => c.Method == method);
+            long time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            _fixture.Device.SetDesiredProperties($"{{\"RemoteAction\": {{\"Cmd\": {(int)cmd}, \"src\": {(int)RemoteActionTriggerdSource.PuppyToClient}, \"Time\": {time}, \"Prms\": [\"Full\"]}}}}");
+            Assert.True(Wait.Until(() => scanner.Calls.Count(c => c.Method == method) == calls + 1));
+            object arg = scanner.Calls.Last(c => c.Method == method).Args[0];
+            return arg as RequestDetails ?? (arg as RunTestRequest)?.RequestDetails;
+        }
+
+        private static MessageResponse Response(RequestDetails request, int progress, object data, ErrorDetails error = null)
+            => new() { Progress = progress, ResponseData = data, ErrorDetails = error, RequestDetails = new() { request } };
+
+        private string ResultCode() => Wait.Until(() => Result != null, 20000) ? (string)Result["ErrorCode"] : null;
+
+        [Fact]
+        public void DriverProgressIsSentOncePerSegmentAndACancelledScanSendsTheCancelCode()
+        {
+            var drivers = _fixture.Host.DriverManager;
+            drivers.ProgressDelayMs = 30000;
+            var request = Start(drivers, "ScanAsync", RemoteScanCommand.driverCheck);
+            drivers.RaiseProgress(Response(request, 15, new DriverUpdateProgressResponse()));
+            Assert.True(Wait.Until(() => (string)Reported["Progress"] == "15"));
+            drivers.RaiseProgress(Response(request, 18, new DriverUpdateProgressResponse()));
+            Assert.False(Wait.Until(() => (string)Reported["Progress"] == "18", 1500));
+            drivers.RaiseProgress(Response(request, 25, new DriverUpdateProgressResponse()));
+            Assert.True(Wait.Until(() => (string)Reported["Progress"] == "25"));
+
+            drivers.RaiseProgress(Response(request, 100, new DriverUpdateProgressResponse { IsFinalResponse = true, IsCancelled = true }));
+            Assert.Equal(IotCodeInformation.ScanCancelCode.Code, ResultCode());
+        }
+
+        [Fact]
+        public void DriverFinalErrorsSendTheirCode()
+        {
+            var drivers = _fixture.Host.DriverManager;
+            drivers.ProgressDelayMs = 30000;
+            var request = Start(drivers, "ScanAsync", RemoteScanCommand.driverCheck);
+            var error = new ErrorDetails { ErrorNumber = nameof(EDriverUpdateErrorCode.OutofBoxEnvironmentInProgress) };
+            drivers.RaiseProgress(Response(request, 100, new DriverUpdateProgressResponse { IsFinalResponse = true }, error));
+            Assert.Equal(IotCodeInformation.BdbStateOOBEInProgress.Code, ResultCode());
+
+            _fixture.Reset();
+            request = Start(drivers, "ScanAsync", RemoteScanCommand.driverCheck);
+            drivers.RaiseProgress(Response(request, 100, new DriverUpdateProgressResponse { IsFinalResponse = true, ErrorInfo = new() { ErrorNumber = "1" } }));
+            Assert.Equal(IotCodeInformation.ScanErrorCode.Code, ResultCode());
+        }
+
+        [Fact]
+        public void FailedUploadSendsUploadFailed()
+        {
+            _fixture.Host.FileUpload.FailNextUpload("5");
+            Start(_fixture.Host.DriverManager, "ScanAsync", RemoteScanCommand.driverCheck);
+            Assert.Equal(IotCodeInformation.UploadFailedCode.Code, ResultCode());
+        }
+
+        [Fact]
+        public void CancelSoftwareScanSendsTheCancelCode()
+        {
+            _fixture.Host.SreDiagnostics.ProgressDelayMs = 30000;
+            Start(_fixture.Host.SreDiagnostics, "RunCleanFileScanAsync", RemoteScanCommand.DiskCleanup);
+            _fixture.Plugin.CancelSoftwareScanAsync().Wait();
+            Assert.Equal(IotCodeInformation.ScanCancelCode.Code, ResultCode());
+            Assert.Equal((int)RemoteScanStatus.Failed, (int)Reported["Status"]);
+        }
+
+        [Fact]
+        public void FailedHardwareScanWithoutRecommendationAlertsSendsTheResult()
+        {
+            var hardware = _fixture.Host.HardwareDiagnostics;
+            var helper = (DiagsHelper)IotServiceContainer.ServiceProvider.GetService(typeof(IDiagsHelper));
+            hardware.ProgressDelayMs = 30000;
+            helper.IsRecommendationAvailable = true;
+            try
+            {
+                foreach (var batch in new[] { new List<AlertDetails>(), null })
+                {
+                    _fixture.Reset();
+                    _fixture.Host.DataStore.LastRecommendationBatch = batch;
+                    var request = Start(hardware, "RunTestAsync", RemoteScanCommand.Hwscan);
+                    hardware.RaiseProgress(Response(request, 100, new DiagsRunningInformation { Scripts = new() { ResultKey = "Failed" } }));
+                    Assert.Equal("0000", ResultCode());
+                    Assert.Equal((int)TestResult.Failed, (int)Result["Details"]["TestResult"]);
+                    Assert.Null(Result["Details"]["Recommendation"]);
+                }
+            }
+            finally
+            {
+                helper.IsRecommendationAvailable = false;
+                _fixture.Host.DataStore.LastRecommendationBatch = new();
+            }
+        }
+    }
+}
