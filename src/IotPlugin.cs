@@ -536,12 +536,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
                     return Task.CompletedTask;
                 }
 
-                // The cancel code is sent before the progress messages are detached and the
-                // software scan flags reset.
-                _iotResponseHandler.SendErrorResponse(remoteCommand, IotCodeInformation.ScanCancelCode.Code);
-
                 //Unregister software scan progress Message 
                 _ioTEventHandlers.DeregisterSoftwareScanProgressMessage();
+
+                // The progress messages are detached before the cancel code is sent, so a final
+                // arriving meanwhile does not also report the scan completed.
+                _iotResponseHandler.SendErrorResponse(remoteCommand, IotCodeInformation.ScanCancelCode.Code);
 
                 //Reset IsSoftwareScanStarted, IsSoftwareScanInitiated flag  to default 
                 _ioTSoftwareDiags.ResetSoftwareScanFlags();

@@ -94,10 +94,12 @@ namespace Iot.Tests
         [Fact]
         public void CancelSoftwareScanSendsTheCancelCode()
         {
-            _fixture.Host.SreDiagnostics.ProgressDelayMs = 30000;
+            // The scanner's final arrives while the cancel is being reported: it must be dropped.
+            _fixture.Host.SreDiagnostics.ProgressDelayMs = 1000;
             Start(_fixture.Host.SreDiagnostics, "RunCleanFileScanAsync", RemoteScanCommand.DiskCleanup);
             _fixture.Plugin.CancelSoftwareScanAsync().Wait();
             Assert.Equal(IotCodeInformation.ScanCancelCode.Code, ResultCode());
+            Assert.False(Wait.Until(() => _fixture.Device.Telemetry.Count > 1, 3000));
             Assert.Equal((int)RemoteScanStatus.Failed, (int)Reported["Status"]);
         }
 
