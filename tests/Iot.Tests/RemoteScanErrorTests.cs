@@ -12,28 +12,8 @@ using Xunit;
 namespace Iot.Tests
 {
     /// <summary>Remote scans: progress throttling, error codes, upload failure, cancel and the failed hardware scan.</summary>
-    [Collection("plugin")]
-    public class RemoteScanErrorTests : IDisposable
+    public partial class RemoteScanTests
     {
-        private readonly PluginFixture _fixture;
-
-        public RemoteScanErrorTests(PluginFixture fixture)
-        {
-            _fixture = fixture;
-            fixture.Reset();
-            fixture.Host.DataStore.Preferences["TdRemoteConfigEnabled"] = "True";
-        }
-
-        public void Dispose()
-        {
-            _fixture.Host.DataStore.Preferences.Remove("TdRemoteConfigEnabled");
-            _fixture.Host.DriverManager.ProgressDelayMs = _fixture.Host.HardwareDiagnostics.ProgressDelayMs = _fixture.Host.SreDiagnostics.ProgressDelayMs = 200;
-        }
-
-        private JsonNode Reported => JsonNode.Parse(_fixture.Device.ReportedProperties)["RemoteAction"];
-
-        private JsonNode Result => _fixture.Device.Telemetry.Select(t => JsonNode.Parse(t)["CommandResult"]).LastOrDefault();
-
         /// <summary>Sends a TD command and waits for the scanner call; answers the request the plug-in gave.</summary>
         private RequestDetails Start(StandInBase scanner, string method, RemoteScanCommand cmd)
         {

@@ -10,7 +10,7 @@ namespace Iot.Tests
 {
     /// <summary>Remote scans (PassiveTdScan) from the twin: initiate, execute, the scanners' final results and run-later.</summary>
     [Collection("plugin")]
-    public class RemoteScanTests : IDisposable
+    public partial class RemoteScanTests : IDisposable
     {
         private readonly PluginFixture _fixture;
 
@@ -24,6 +24,7 @@ namespace Iot.Tests
         public void Dispose()
         {
             _fixture.Host.DataStore.Preferences.Remove("TdRemoteConfigEnabled");
+            _fixture.Host.DriverManager.ProgressDelayMs = _fixture.Host.HardwareDiagnostics.ProgressDelayMs = _fixture.Host.SreDiagnostics.ProgressDelayMs = 200;
         }
 
         private CentralDataStore Store => _fixture.Host.DataStore;
