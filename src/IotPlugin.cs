@@ -131,18 +131,19 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
         public void OnStartPlugin() {
             ResolveDependencies();
 
+            _registryUtility = IotServiceContainer.ServiceProvider.GetService<IRegistryUtility>();
+            // The table update runs only on the first service start, and before the start-up
+            // work, which reads the store.
+            if (_registryUtility.IsFirstServiceStart()) {
+                _iotDataAccess.SqlQueryToUpdateTable();
+            }
+
             // Start-up work runs on the thread pool so OnStartPlugin returns promptly.
             // ResolveDependencies must run first, because that work and the router registration
             // use the resolved fields.
             Task.Run(() => HandleRequiredPluginStart());
 
             _messageRouterManager.RegisterForInternalEvent(this);
-
-            _registryUtility = IotServiceContainer.ServiceProvider.GetService<IRegistryUtility>();
-            // The table update runs only on the first service start.
-            if (_registryUtility.IsFirstServiceStart()) {
-                _iotDataAccess.SqlQueryToUpdateTable();
-            }
         }
 
         /// <summary>
