@@ -348,12 +348,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Processor
                 errorCode = IotCodeInformation.UploadFailedCode.Code;
             }
             _iotResponseHandler.SendMessageDeviceToCloud(new CommandResult { Cmd = commandInfo.Cmd, src = commandInfo.src, ErrorCode = errorCode, DtVersion = commandInfo.DtVersion.ToString(), FileToken = fusId, Details = details, CaseNumber = string.Empty,TimeStamp = DateTime.Now.ToUnixTimeStamp() });
-            // The in-progress command is marked DownloadScanResultsSuccess for every status sent
-            // here, including PostInstallConditionFailed.
-            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.DownloadScanResultsSuccess);
-            // The progress message is deregistered last, so no further progress follows the final
-            // result.
+            // The progress message is deregistered once the result is sent, so no further progress
+            // follows the final result.
             _ioTEventHandlers.DeregisterDriverScanProgressMessage();
+            // The in-progress command ends Completed for every status sent here, including
+            // PostInstallConditionFailed. This starts the next queued command, so it comes last.
+            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
         }
 
         /// <summary>

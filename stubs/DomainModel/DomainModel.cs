@@ -23,7 +23,7 @@ namespace Torritix.DordeTor.Client.DomainModel
     {
         Undefined = 0, AvScan, bScan, BulkCollection, CheckDriverCatalog, COMMERCIAL_SCAN, CommercialDtc,
         CommonUpdatesScan, CustomCatalog = DrvCat, DiskCleanup = 9, DownloadDriver, Security = 11, driverCheck = 12,
-        driverDetails, DriverPack, DrvCat, drvCat, DrvCatRemoteInstallation, FixPupScan, GetAll_ScanDecompress,
+        driverDetails, DriverPack, DrvCat, DrvCatRemoteInstallation = DrvCat, drvCat, FixPupScan = 18, GetAll_ScanDecompress,
         HardwareRemediation, HardwareScan, HighPerformace, Hwscan, IndevicePASearch, Install, NetworkOptimizer,
         PupRemoval, Scan_DriverCatalog, Scan_InventoryCollector, Scan_SmdDriverCatalog, Scan_SysInfoAndInventory,
         Scan_SystemInformation, ScanAndUpload, ScheduledInstall, SystemRestore, ThreatDefenseScan,

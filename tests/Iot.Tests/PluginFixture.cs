@@ -30,6 +30,13 @@ namespace Iot.Tests
             Device.Clear();
         }
 
+        /// <summary>Queues a custom add-on and tells whether it runs, that is whether the command before it ended its row.</summary>
+        public bool NextCommandRuns()
+        {
+            Device.SetDesiredProperties("{\"customAddOn\": {\"ExpiryDt\": 1893456000, \"Id\": [\"" + Guid.NewGuid() + "\"]}}");
+            return Wait.Until(() => System.Text.Json.Nodes.JsonNode.Parse(Device.ReportedProperties)["customAddOn"] != null);
+        }
+
         public void Dispose()
         {
             Plugin.OnStopPlugin();

@@ -223,6 +223,8 @@ namespace Iot.Tests
             Plugin.SendIotHWRemediationStatusAsync(IotCaseCreationStatus.CreationSucceeded, "CASE-9").Wait();
             Assert.True(Wait.Until(() => (string)Result?["CaseNumber"] == "CASE-9"));
             Assert.Equal(IotCodeInformation.SuccessCode.Code, (string)Result["ErrorCode"]);
+            Assert.True(Wait.Until(() => Status == (int)RemoteScanStatus.Completed));
+            Assert.True(_fixture.NextCommandRuns());
 
             Plugin.SendIotHWRemediationStatusAsync(IotCaseCreationStatus.CreationFailed).Wait();
             Thread.Sleep(500);

@@ -97,6 +97,7 @@ namespace Iot.Tests
             Assert.Equal("0000", (string)Result["ErrorCode"]);
             Assert.False(string.IsNullOrEmpty((string)Result["FileToken"]));
             Assert.Equal((int)TestResult.Pass, (int)Result["Details"]["TestResult"]);
+            Assert.True(_fixture.NextCommandRuns());
         }
 
         [Fact]
@@ -111,6 +112,7 @@ namespace Iot.Tests
                 Assert.Equal(installs + 1, Count(_fixture.Host.DriverManager, "DownloadInstallAsync"));
                 Assert.Equal("0000", (string)Result["ErrorCode"]);
                 Assert.Equal((int)RemoteScanStatus.Success, (int)Reported["Status"]);
+                Assert.True(_fixture.NextCommandRuns());
 
                 _fixture.Reset();
                 SendTdCommand(RemoteScanCommand.driverDetails, "[\"D9\"]");
@@ -125,18 +127,30 @@ namespace Iot.Tests
         }
 
         [Fact]
-        public void DriverInstallOutsideTheWindowIsDownloadedAndScheduled()
+        public void DriverInstallOutsideTheWindowIsDownloadedThenInstalledByTheIdleJob()
         {
             Store.ScanDrivers.Add(new() { DriverId = "D1", RecordID = "R1" });
+            Store.AppStates.Clear();
             var now = DateTime.Now.TimeOfDay;
             Store.SiteConfigSettings["DriverHasteStartTime"] = now.Add(TimeSpan.FromHours(2)).ToString(@"hh\:mm");
             Store.SiteConfigSettings["DriverHasteEndTime"] = now.Add(TimeSpan.FromHours(3)).ToString(@"hh\:mm");
             try
             {
                 int downloads = Count(_fixture.Host.DriverManager, "DownloadFilesAsync");
+                int installs = Count(_fixture.Host.DriverManager, "DownloadInstallAsync");
                 SendTdCommand(RemoteScanCommand.driverDetails, "[\"D1\"]");
-                Assert.True(Wait.Until(() => _fixture.Host.Scheduler.Jobs.ContainsKey("ScheduleDownloadedDriverInstallEvent")));
+                Assert.True(Wait.Until(() => (int?)Reported?["Status"] == (int)RemoteScanStatus.FileDownloaded));
+                Assert.True(_fixture.Host.Scheduler.Jobs.ContainsKey("ScheduleDownloadedDriverInstallEvent"));
                 Assert.Equal(downloads + 1, Count(_fixture.Host.DriverManager, "DownloadFilesAsync"));
+
+                // Idle inside the window (no window set): the downloaded drivers are installed.
+                Store.SiteConfigSettings.Remove("DriverHasteStartTime");
+                Store.SiteConfigSettings.Remove("DriverHasteEndTime");
+                _fixture.Host.Scheduler.Fire("ScheduleDownloadedDriverInstallEvent");
+                Assert.True(WaitForResult());
+                Assert.Equal(installs + 1, Count(_fixture.Host.DriverManager, "DownloadInstallAsync"));
+                Assert.Equal("0000", (string)Result["ErrorCode"]);
+                Assert.True(_fixture.NextCommandRuns());
             }
             finally
             {
@@ -144,6 +158,29 @@ namespace Iot.Tests
                 Store.SiteConfigSettings.Remove("DriverHasteStartTime");
                 Store.SiteConfigSettings.Remove("DriverHasteEndTime");
                 _fixture.Host.Scheduler.UnRegisterAsync("ScheduleDownloadedDriverInstallEvent").Wait();
+            }
+        }
+
+        [Fact]
+        public void DrvCatScansItsCatalogThenInstalls()
+        {
+            Store.ScanDrivers.Add(new() { DriverId = "D1", RecordID = "R1" });
+            Store.LastScanDrivers[EScanSource.DTC] = [.. Store.ScanDrivers];
+            try
+            {
+                int installs = Count(_fixture.Host.DriverManager, "DownloadInstallAsync");
+                SendTdCommand(RemoteScanCommand.DrvCat, "[\"CAT1|3|1\"]");
+                Assert.True(WaitForResult());
+                Assert.Equal(installs + 1, Count(_fixture.Host.DriverManager, "DownloadInstallAsync"));
+                Assert.Equal("0000", (string)Result["ErrorCode"]);
+                Assert.Equal((int)RemoteScanStatus.Success, (int)JsonNode.Parse(_fixture.Device.ReportedProperties)["drvCat"]["Status"]);
+                Assert.True(_fixture.NextCommandRuns());
+            }
+            finally
+            {
+                Store.ScanDrivers.Clear();
+                Store.LastScanDrivers.Clear();
+                Store.CustomCatalog = null;
             }
         }
 

@@ -260,7 +260,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                                     _iotResponseHandler.SendStatusMessage(RemoteScanCommand.Install, RemoteScanStatus.FileDownloaded, overallProgress, objRemoteCommandInfo);
                                     // Calls GetAwaiter without waiting, so the app-state removal
                                     // runs in the background and its failures are not seen here.
-                                    _ = _dependentPluginObject.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DriverUpdate, EScanSource.Remote).GetAwaiter();
+                                    _ = _dependentPluginObject.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DriverInstallation, EScanSource.DTC).GetAwaiter();
                                     _ioTEventHandlers.DeregisterDriverScanProgressMessage();
 
                                     //Raising an event here to start the next in-progress command if any
@@ -458,11 +458,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                 CaseNumber = string.Empty,
                 TimeStamp = DateTime.Now.ToUnixTimeStamp()
             });
-            // TD results end as RequestFinished, while the non-TD path ends as Completed.
-            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.RequestFinished);
             _ioTEventHandlers.DeregisterDriverScanProgressMessage();
             isInstalledCompletedMessageSent = true;
             ResetAllMessageSentFlags();
+            // TD results end Completed, as the non-TD path does. This starts the next queued
+            // command, so it comes last.
+            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Completed);
         }
 
         /// <summary>

@@ -154,6 +154,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                             _iotResponseHandler.SendStatusMessage(RemoteScanCommand.ScanAndUpload, RemoteScanStatus.InternalProgress, message.Progress, objRemoteCommandInfo);
                             IotUtility.UpdateBiosPasswordInfo(details, _dependentPluginObject.CentralDataStore);
                             _iotResponseHandler.SendTelemetryMessage(objRemoteCommandInfo, scanFileToken, details);
+                            _iotResponseHandler.SendStatusMessage(RemoteScanCommand.ScanAndUpload, RemoteScanStatus.Completed, 100, objRemoteCommandInfo);
                         }
                     }
                     else if (scanresponse.IsCancelled)

@@ -71,6 +71,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                 {
                     case IotCaseCreationStatus.CreationSucceeded:
                         _iotResponseHandler.SendTelemetryMessage(commandInfo, null, null, caseNumber);
+                        _iotResponseHandler.SendStatusMessage(RemoteScanCommand.HardwareRemediation, RemoteScanStatus.Completed, 100, commandInfo);
                         break;
                     case IotCaseCreationStatus.CreationFailed:
                         _iotResponseHandler.SendErrorResponse(commandInfo, IotCodeInformation.CaseCreationFailedCode.Code);
