@@ -69,8 +69,7 @@ namespace Iot.Tests
             Thread.Sleep(2000);
             Assert.Equal(uploads + 1, upload.Calls.Count);
             // The finished upload lets the queue move on.
-            _fixture.Device.SetDesiredProperties("{\"customAddOn\": {\"ExpiryDt\": 1893456000, \"Id\": [\"after-upload\"]}}");
-            Assert.True(Wait.Until(() => JsonNode.Parse(_fixture.Device.ReportedProperties)["customAddOn"] != null));
+            Assert.True(_fixture.NextCommandRuns());
         }
 
         [Fact]
