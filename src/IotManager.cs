@@ -24,7 +24,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
         private static readonly ILogger Logger = LogManager.GetLogger(typeof(IotManager));
 
         /// <summary>
-        /// Lets one connection attempt run at a time; overlapping calls are skipped.
+        /// Lets one connection attempt run at a time; an overlapping call waits its turn and then
+        /// connects with the connection string current by then.
         /// </summary>
         private static readonly SemaphoreSlim s_connectSemaphore = new SemaphoreSlim(1, 1);
 
@@ -63,11 +64,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
         /// </summary>
         public void StartConnection()
         {
-            if (!s_connectSemaphore.Wait(0))
-            {
-                Logger.Info("IOT connection is already being started.");
-                return;
-            }
+            s_connectSemaphore.Wait();
             try
             {
                 string connectionString = _dependentPluginObject.CentralDataStore?.GetRegistrationDetailsAsync().GetAsyncResult()?.ConnectionString;
