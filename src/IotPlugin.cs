@@ -202,7 +202,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
             _dependentPluginObject.Schedular.UnRegisterAsync("08A9D39C-0543-43F9-9484-CCAC9066D624");
 
             //Remove the current state for legacy passive scan if the app crash happens
-            _dependentPluginObject.CentralDataStore.RemoveCurrentStateOnAppCloseAsync(false, EScanSource.Legacy_Passive).ConfigureAwait(false).GetAwaiter();
+            _dependentPluginObject.CentralDataStore.RemoveCurrentStateOnAppCloseAsync(false, EScanSource.Legacy_Passive).ConfigureAwait(false).GetAwaiter().GetResult();
             this.Logger.Info($"Plugin stopped: {EServiceType.IOT_ActiveEngagement}");
 
             PluginState = EPluginExecutionState.Inactive;
@@ -226,7 +226,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
             // One-shot wait: no one signals the AutoResetEvent, so the callback runs only on
             // timeout, after 420000 ms (420 / 60 = 7 minutes). Passing true for executeOnlyOnce
             // keeps it from firing again. DisposeTnCAcceptanceTimer unregisters it once the user
-            // answers or the UI closes.
+            // answers or the UI closes, and first here, so a second click restarts it.
+            DisposeTnCAcceptanceTimer();
             handleTncTimer = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), OnTnCAcceptanceTimerElapsedEvent, null, 420000, true);
         }
         #endregion

@@ -71,13 +71,16 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
         }
 
         /// <summary>
-        /// Sets the stage back to None and clears the virus scan response. Unlike the property
-        /// setters, it writes the fields without taking the lock. It always reports true.
+        /// Sets the stage back to None and clears the virus scan response, both under the shared
+        /// lock. It always reports true.
         /// </summary>
         public bool FlushFixPupCachedData()
         {
-            _currentFixPupStage = FixPupStage.None;
-            _virusScanResponseData = null;
+            lock (_iotDataSyncObj)
+            {
+                _currentFixPupStage = FixPupStage.None;
+                _virusScanResponseData = null;
+            }
             return true;
         }
 

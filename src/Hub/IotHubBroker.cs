@@ -504,9 +504,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
                         // built after the send succeeds. If the telemetry has no CommandResult,
                         // the exception is raised after the send, so no state entry is written.
                         TelemetryInfo telemetryInfoData = JsonSerializer.Deserialize<TelemetryInfo>(d2CMessage.Message);
-                        // The bytes are produced by ASCII encoding although the header says utf-8.
-                        // Any non-ASCII character becomes '?'.
-                        Microsoft.Azure.Devices.Client.Message azureMessage = new Microsoft.Azure.Devices.Client.Message(Encoding.ASCII.GetBytes(d2CMessage.Message));
+                        // The bytes are produced by UTF-8 encoding, as the header says.
+                        Microsoft.Azure.Devices.Client.Message azureMessage = new Microsoft.Azure.Devices.Client.Message(Encoding.UTF8.GetBytes(d2CMessage.Message));
                         azureMessage.ContentEncoding = "utf-8";
                         azureMessage.ContentType = "application/json";
                         IotDeviceClient.SendEventAsync(azureMessage).ConfigureAwait(false).GetAwaiter().GetResult();
@@ -528,6 +527,13 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
                         // and only logged, so the message has already been dequeued and is lost.
                         throw new ArgumentException("Device to Cloud message type must be provided");
                 }
+            }
+            catch (IotHubCommunicationException ex)
+            {
+                // The hub could not be reached: the dequeued message is queued again, to be sent
+                // once the link is back.
+                Logger.Error("Communication error while sending D2C message, " + ex.Message);
+                _iotDataAccess.EnqueueD2CMessage(d2CMessage);
             }
             catch (Exception ex)
             {

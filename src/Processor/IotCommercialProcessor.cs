@@ -117,7 +117,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Processor
                     // after the install progress message is deregistered.
                     _iotResponseHandler.UpdateReportedPropertyfrDrvCat(new DrvCatInfo { Status = RemoteScanStatus.Installing });
                     //remove the current state of running operation for commercial driver scan and remote scan
-                    _dependentPluginObject.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.IotCommercialDriverScan, EScanSource.RemoteScan).GetAwaiter();
+                    _dependentPluginObject.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.IotCommercialDriverScan, EScanSource.RemoteScan).GetAwaiter().GetResult();
                     var notificationEventInfo = new PassiveNotificationAgentEventInfo { CommandInfo = commandInfo, EventType = PassiveNotificationAgentEventType.Driver_Scan_InProgress };
                     var eventArgs = new EventManagerArgs(null) { EventName = "C19CF0D9-83BE-4CA4-954D-91F715677362", Tag = notificationEventInfo };
                     //raising scan message immediately after deregistering drivermessage to avoid erasing the scan message
@@ -343,7 +343,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Processor
                 _iotResponseHandler.UpdateReportedProperty(new RemoteCommandInfo { Cmd = commandInfo.Cmd, src = commandInfo.src, Status = status, Progress = message.Progress.ToString() });
             }
             //update status to success only if file upload successful in Success scenarios
-            if (errorCode == IotCodeInformation.SuccessCode.Code && string.IsNullOrEmpty(fusId) && uploadstatus)
+            if (errorCode == IotCodeInformation.SuccessCode.Code && string.IsNullOrEmpty(fusId))
             {
                 errorCode = IotCodeInformation.UploadFailedCode.Code;
             }

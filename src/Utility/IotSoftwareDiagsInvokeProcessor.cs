@@ -168,13 +168,14 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                                                            RemoteScanStatus.SoftwareScanStarted,
                                                            iAPIProgress,
                                                            commandInfo);
+                    successfulMessageSentTime = DateTime.Now;
 
                     return;
                 }
 
-                // Security scans below 100 stop here, so neither the terminate timer nor the
-                // upload runs until they finish.
-                if (commandInfo.Cmd == RemoteScanCommand.Security && iAPIProgress < 100)
+                // Scans below 100 stop here, so neither the terminate timer nor the upload runs
+                // until they finish; only a redirect ends a scan other than Security earlier.
+                if (iAPIProgress < 100 && (commandInfo.Cmd == RemoteScanCommand.Security || _sreResponseData?.IsRedirectRequired != true))
                 {
                     return;
                 }
@@ -199,7 +200,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
             // STAGE6 in progress adds MaxValue to the summed weight of stages 1 to 5
             // (9+13.5+6.3+7.2+9 = 45), so MaxValue 30 gives 75. MaxValue must be above zero for
             // this branch to apply.
-            if (!string.IsNullOrEmpty(strScanStage) && strScanStage == "STAGE6" && sreResponseData.StageStatus.Equals("inprogress", StringComparison.CurrentCultureIgnoreCase)
+            if (!string.IsNullOrEmpty(strScanStage) && strScanStage == "STAGE6" && "inprogress".Equals(sreResponseData.StageStatus, StringComparison.CurrentCultureIgnoreCase)
                 && sreResponseData.MaxValue > 0)
             {
                 iProgress = Math.Round(SREPercentage["STAGE1"] +
@@ -464,15 +465,15 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                 sendMessageToIOT = false;
             }
 
-            // When no bucket fires, a message still goes out once the elapsed time shows 7 or more
-            // minutes. This only happens after a send time has been recorded; while
-            // successfulMessageSentTime is MinValue, it never does.
+            // When no bucket fires, a message still goes out once 7 or more minutes have passed
+            // since the last progress message sent. While no message has been sent yet
+            // (successfulMessageSentTime is MinValue), it never does.
             if (!sendMessageToIOT)
             {
                 // Time-based message sending
                 TimeSpan timeElapsedSinceLastMessageSending = DateTime.Now.Subtract(lastMessageSentTime);
 
-                if (timeElapsedSinceLastMessageSending.Minutes >= 7 && (successfulMessageSentTime != DateTime.MinValue))
+                if (timeElapsedSinceLastMessageSending.TotalMinutes >= 7 && (successfulMessageSentTime != DateTime.MinValue))
                 {
                     sendMessageToIOT = true;
                 }

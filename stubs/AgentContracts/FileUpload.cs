@@ -14,9 +14,10 @@ namespace Torritix.DordeTor.Client.AgentContracts
     public class FileUploadStandIn : StandInBase, IFileUpload
     {
         private volatile string _failNext;
+        private volatile bool _throwNext;
 
-        /// <summary>Test hook: the next upload fails with the given error number (no token, not UPLOAD_SUCCESS).</summary>
-        public void FailNextUpload(string errorNumber = "0") => _failNext = errorNumber;
+        /// <summary>Test hook: the next upload fails with the given error number (no token, not UPLOAD_SUCCESS), or throws when asked.</summary>
+        public void FailNextUpload(string errorNumber = "0", bool thrown = false) => (_failNext, _throwNext) = (errorNumber, thrown);
 
         public Task<FusDetails> UploadClickFeedAsync(EUploadType uploadType) => Upload(nameof(UploadClickFeedAsync), uploadType);
         public Task<FusDetails> UploadCollectionsAsync(EUploadType uploadType) => Upload(nameof(UploadCollectionsAsync), uploadType);
@@ -27,6 +28,11 @@ namespace Torritix.DordeTor.Client.AgentContracts
             Record(method, files);
             string fail = _failNext;
             _failNext = null;
+            if (fail != null && _throwNext)
+            {
+                _throwNext = false;
+                throw new IOException($"Upload failed with error {fail}.");
+            }
             return Task.FromResult(fail != null ? new FusDetails { ErrorNumber = fail } : new FusDetails { FusId = Guid.NewGuid().ToString(), UploadStatus = EUploadStatus.UPLOAD_SUCCESS });
         }
     }

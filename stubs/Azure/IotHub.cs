@@ -36,6 +36,7 @@ namespace Torritix.Stubs.Azure
         private JsonObject _reported = new JsonObject();
         private long _version = 1;
         private DeviceClient _client;
+        private bool _failNextSend;
 
         internal HubDevice(string deviceId)
         {
@@ -110,6 +111,15 @@ namespace Torritix.Stubs.Azure
             }
         }
 
+        /// <summary>Test hook: the next telemetry or reported patch fails as on a dropped link; the connection stays.</summary>
+        public void FailNextSend()
+        {
+            lock (_gate)
+            {
+                _failNextSend = true;
+            }
+        }
+
         /// <summary>Raises the given status on the connected client; any status but Connected detaches it.</summary>
         public void DropConnection(ConnectionStatus status, ConnectionStatusChangeReason reason)
         {
@@ -161,6 +171,16 @@ namespace Torritix.Stubs.Azure
             }
         }
 
+        private void EnsureSent(DeviceClient client)
+        {
+            EnsureOpen(client);
+            if (_failNextSend)
+            {
+                _failNextSend = false;
+                throw new IotHubCommunicationException($"Device '{DeviceId}' lost its link while sending.");
+            }
+        }
+
         internal Twin GetTwin(DeviceClient client)
         {
             lock (_gate)
@@ -175,7 +195,7 @@ namespace Torritix.Stubs.Azure
         {
             lock (_gate)
             {
-                EnsureOpen(client);
+                EnsureSent(client);
                 Merge(_reported, patch.Root);
             }
         }
@@ -184,7 +204,7 @@ namespace Torritix.Stubs.Azure
         {
             lock (_gate)
             {
-                EnsureOpen(client);
+                EnsureSent(client);
                 _telemetry.Add(body);
             }
         }

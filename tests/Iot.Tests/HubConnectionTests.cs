@@ -111,10 +111,15 @@ namespace Iot.Tests
 
             _fixture.Host.Scheduler.Fire(Hourly);
             // Only these two: a command left running by an earlier test may still report.
-            string[] sent() => _fixture.Device.Telemetry.Select(t => (string)JsonNode.Parse(t)["CommandResult"]?["DtVersion"]).Where(v => v is "1" or "2").ToArray();
+            string[] sent() => _fixture.Device.Telemetry.Select(t => (string)JsonNode.Parse(t)["CommandResult"]?["DtVersion"]).Where(v => v is "1" or "2" or "3").ToArray();
             Assert.True(Wait.Until(() => sent().Length == 2));
             Assert.Equal(new[] { "1", "2" }, sent());
             Assert.NotNull(JsonNode.Parse(_fixture.Device.ReportedProperties)["sysRestore"]);
+
+            // A send that fails on the link is not lost.
+            _fixture.Device.FailNextSend();
+            _fixture.Plugin.SendSystemRestoreD2CAsync(new CommandResult { DtVersion = "3", TimeStamp = 1700000000 }).Wait();
+            Assert.True(Wait.Until(() => sent().Contains("3")));
         }
     }
 }

@@ -66,9 +66,27 @@ namespace Iot.Tests
         [Fact]
         public void FailedUploadSendsUploadFailed()
         {
-            _fixture.Host.FileUpload.FailNextUpload("5");
-            Start(_fixture.Host.DriverManager, "ScanAsync", RemoteScanCommand.driverCheck);
-            Assert.Equal(IotCodeInformation.UploadFailedCode.Code, ResultCode());
+            // An upload that answers its error and one that throws both leave no token.
+            foreach (bool thrown in new[] { false, true })
+            {
+                _fixture.Reset();
+                _fixture.Host.FileUpload.FailNextUpload("5", thrown);
+                Start(_fixture.Host.DriverManager, "ScanAsync", RemoteScanCommand.driverCheck);
+                Assert.Equal(IotCodeInformation.UploadFailedCode.Code, ResultCode());
+            }
+
+            Store.ScanDrivers.Add(new() { DriverId = "D1", RecordID = "R1" });
+            try
+            {
+                _fixture.Reset();
+                _fixture.Host.FileUpload.FailNextUpload("5", thrown: true);
+                SendTdCommand(RemoteScanCommand.driverDetails, "[\"D1\"]");
+                Assert.Equal(IotCodeInformation.UploadFailedCode.Code, ResultCode());
+            }
+            finally
+            {
+                Store.ScanDrivers.Clear();
+            }
         }
 
         [Fact]

@@ -374,15 +374,13 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
             DriverUpdateProgressResponse? scanResponse, MessageResponse message)
         {
             string errorCode = SuccessCode.Code;
-            // The upload result and the token are judged together: a reported upload with no token
-            // counts as an upload failure.
+            // A missing token counts as an upload failure, whether the upload threw or returned
+            // none.
             var isFileUploaded = _iotFileUploadManager.TryUploadClickFeed(commandInfo, out var fusDetails);
 
             Logger.Info($"File Upload status: {isFileUploaded}.");
             string scanFileToken = fusDetails?.FusId;
-            // Only this case sends UploadFailed; a failed upload with no token still takes the
-            // completed path with an empty token.
-            if (String.IsNullOrEmpty(scanFileToken) && isFileUploaded == true)
+            if (String.IsNullOrEmpty(scanFileToken))
             {
                 _iotResponseHandler.SendErrorResponse(commandInfo, UploadFailedCode.Code);
             }

@@ -143,7 +143,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                         Logger.Info($"File Upload Status:{isFileUploaded}.");
                         string scanFileToken = fusDetails?.FusId;
 
-                        if (String.IsNullOrEmpty(scanFileToken) && isFileUploaded == true)
+                        if (String.IsNullOrEmpty(scanFileToken))
                         {
                             _iotResponseHandler.SendErrorResponse(objRemoteCommandInfo, UploadFailedCode.Code);
                         }
@@ -167,7 +167,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                     }
                    
                     // Runs for every final response, whichever branch above was taken, so the next
-                    // scan starts with no handler and fresh progress segments.
+                    // scan starts with no handler and fresh progress segments. A response the
+                    // processor handled returned above; it deregisters and resets them itself.
                     _ioTEventHandlers.DeregisterDriverScanProgressMessage();
                     _iotScanProgressHelper.InitializeMessageSegment();
                     

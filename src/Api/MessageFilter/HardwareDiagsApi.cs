@@ -199,7 +199,9 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                     resultDetails["HwErrorList"] = _hardwareDiagsHelper.GetFailureErrorCodes(diagsRunningInfo);
                     // Failure alerts are processed in the background while this thread waits up to
                     // 60 seconds for the recommendation event. If it times out,
-                    // isRecommendationAvailable stays false and no recommendation is added.
+                    // isRecommendationAvailable stays false and no recommendation is added. A
+                    // signal left from an earlier wait is cleared first.
+                    ev.Reset();
                     Task.Run(() => ProcessHardwareFailureAlerts(commandInfo, message));
                     ev.WaitOne(60000);
                     if (isRecommendationAvailable)

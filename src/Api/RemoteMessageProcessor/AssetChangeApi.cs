@@ -44,9 +44,9 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 if (_iotDataAccess.IsCommandAlreadyProcessed(inProgressIoTCommand.CommandType, assetAssetChange.regDt.ToString()))
                     return;
 
-                // The returned task is not awaited, so failures inside it are not caught here and
-                // success is logged before it finishes.
-                _dependentPluginObject.RegistrationManager.GetAssetDeviceDetailsAsync();
+                // The refresh is awaited, so a failure inside it is caught here and success is
+                // logged only once it finishes.
+                _dependentPluginObject.RegistrationManager.GetAssetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 _iotDataAccess.UpdateIotCommandState(inProgressIoTCommand.CommandType, inProgressIoTCommand.DtVersion, assetAssetChange.regDt.ToString(), false);
 
                 Logger.Info("Successfully Processed AssetDetails iot push");

@@ -1239,7 +1239,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     Progress = ScanningData.MessageResponse?.Progress.ToString()
                 });
             }
-            if (errorCode == IotCodeInformation.SuccessCode.Code && string.IsNullOrEmpty(fusId) && isUploadSuccess)
+            if (errorCode == IotCodeInformation.SuccessCode.Code && string.IsNullOrEmpty(fusId))
             {
                 errorCode = IotCodeInformation.UploadFailedCode.Code;
             }
@@ -1656,7 +1656,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
         /// </summary>
         private string ReCheckBdbStatus(string bdbPreCheckStatusString)
         {
-            AutoResetEvent autoResetEvent = new(false);
+            using AutoResetEvent autoResetEvent = new(false);
             for (byte i = 0; i < 10; i++)
             {
                 Logger.Info($"Bdb status check, iteration - {i}");

@@ -50,7 +50,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 CloudToDeviceMessage remoteScanResponse = JsonSerializer.Deserialize<CloudToDeviceMessage>(inprogresscommand.Command);
                 //Add delay
                 Logger.Debug($"Processing Re-provisioning command : {remoteScanResponse}");
-                _dependentPluginObject.CentralDataStore.UpdateConnectionStringAsync(string.Empty);
+                _dependentPluginObject.CentralDataStore.UpdateConnectionStringAsync(string.Empty).ConfigureAwait(false).GetAwaiter().GetResult();
                 // Blocks until the hub connection has stopped, so the delayed callback is only
                 // scheduled once the device is disconnected.
                 _iotManager.StopConnectionAsync().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -78,7 +78,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 // is still empty.
                 if (registrationDetails != null && !string.IsNullOrEmpty(registrationDetails.RegistrationId) && (string.IsNullOrEmpty(registrationDetails.ConnectionString)))
                 {
-                    _dependentPluginObject.RegistrationManager.UpdateVersionAsync().GetAwaiter();
+                    _dependentPluginObject.RegistrationManager.UpdateVersionAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 }
                 // The status becomes ReprovisioningTriggered whether or not the registration
                 // branch ran.

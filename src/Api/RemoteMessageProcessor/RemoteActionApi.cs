@@ -463,35 +463,43 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             }
         }
         /// <summary>
-        /// Thread-pool callback for the Sprinklr reminder timer. It reads sprinklrReminderCmd,
-        /// which other paths may set to null, so the null check must come first.
+        /// Thread-pool callback for the Sprinklr reminder timer. It reads sprinklrReminderCmd once,
+        /// since other paths may set it to null, and catches exceptions because one escaping a
+        /// thread-pool callback ends the process.
         /// </summary>
         private void ReminderEventForSprinklr(object state, bool timedout)
         {
-            Logger.Info("Trigger reminder Notification for Sprinklr");
-            if (sprinklrReminderCmd == null)
+            try
             {
-                Logger.Error("Sprinklr Reminder Cmd is null");
-                return;
-            }
-            InProgressCommand inProgressCommand = sprinklrReminderCmd;
-            RemoteCommandInfo commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command, (JsonSerializerOptions)null);
-            commandInfo.Status = (Enum.TryParse<RemoteScanStatus>(inProgressCommand.Status, out RemoteScanStatus result) ? result : default(RemoteScanStatus));
-            commandInfo.DtVersion = inProgressCommand.DtVersion;
-            IotCommandState iotCommandState = _iotDataAccess.GetIotCommandState(commandInfo.msgId, EIoTCommand.RemoteAction);
-            // The reminder is replayed only if the stored state still points at this DtVersion; a
-            // newer command or a deleted state record makes the reminder a no-op.
-            if (iotCommandState != null && iotCommandState.LastExecutedDtVersion == commandInfo.DtVersion)
-            {
-                // Re-saving the command and calling ProcessCommand routes it back through Invoke,
-                // where IsSprinklrReminderCommand now returns true, so the reminder notification
-                // is shown without a second Pending status.
-                _iotDataAccess.SaveCommand(inProgressCommand.Command, commandInfo.DtVersion.Value, inProgressCommand.CommandType, inProgressCommand.Priority);
-                BaseCommand command = _iotDataAccess.ProcessCommand();
-                if (command != null)
+                Logger.Info("Trigger reminder Notification for Sprinklr");
+                InProgressCommand inProgressCommand = sprinklrReminderCmd;
+                if (inProgressCommand == null)
                 {
-                    MessageRouter.ProcessInternalRequest(command);
+                    Logger.Error("Sprinklr Reminder Cmd is null");
+                    return;
                 }
+                RemoteCommandInfo commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command, (JsonSerializerOptions)null);
+                commandInfo.Status = (Enum.TryParse<RemoteScanStatus>(inProgressCommand.Status, out RemoteScanStatus result) ? result : default(RemoteScanStatus));
+                commandInfo.DtVersion = inProgressCommand.DtVersion;
+                IotCommandState iotCommandState = _iotDataAccess.GetIotCommandState(commandInfo.msgId, EIoTCommand.RemoteAction);
+                // The reminder is replayed only if the stored state still points at this DtVersion; a
+                // newer command or a deleted state record makes the reminder a no-op.
+                if (iotCommandState != null && iotCommandState.LastExecutedDtVersion == commandInfo.DtVersion)
+                {
+                    // Re-saving the command and calling ProcessCommand routes it back through Invoke,
+                    // where IsSprinklrReminderCommand now returns true, so the reminder notification
+                    // is shown without a second Pending status.
+                    _iotDataAccess.SaveCommand(inProgressCommand.Command, commandInfo.DtVersion.Value, inProgressCommand.CommandType, inProgressCommand.Priority);
+                    BaseCommand command = _iotDataAccess.ProcessCommand();
+                    if (command != null)
+                    {
+                        MessageRouter.ProcessInternalRequest(command);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Error in ReminderEventForSprinklr method : " + ex.Message);
             }
         }
         /// <summary>
@@ -506,8 +514,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 Logger.Info($"Notification not clicked in {3} Min, sending error details to IOT");
                 InProgressCommand inProgressCommand = _iotDataAccess.GetInProgressCommand();
                 // The timer may fire after the command was finished or replaced; only a complete
-                // in-progress record with a DtVersion is reported, and only a still-Pending one
-                // gets the per-source handling.
+                // in-progress record with a DtVersion is reported. A still-Pending direct-to-client
+                // or Sprinklr command gets its own response; any other gets the timeout code.
                 if (inProgressCommand != null && inProgressCommand.Command != null && inProgressCommand.Status != null && inProgressCommand.DtVersion.HasValue)
                 {
                     RemoteCommandInfo remoteCommandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command, (JsonSerializerOptions)null);
@@ -520,10 +528,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                             case RemoteActionTriggerdSource.DirectToClient:
                                 _dependentPluginObject.NotificationManager.UpdateWacNotificationStatusAsync(ENotificationName.RemoteActionFromDTC, ENotificationStatus.Failed, "").GetAsyncResult<bool>();
                                 _iotResponseHandler.SendErrorResponse(remoteCommandInfo, IotCodeInformation.NotificationNotClicked.Code);
-                                break;
+                                return;
                             case RemoteActionTriggerdSource.Sprinklr:
                                 ProcessReminderNotificationForSprinklr(remoteCommandInfo);
-                                break;
+                                return;
                         }
                     }
                     _iotResponseHandler.SendErrorResponse(remoteCommandInfo, IotCodeInformation.TimeOutCode.Code);

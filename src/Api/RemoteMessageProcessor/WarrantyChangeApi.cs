@@ -53,11 +53,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
 
                 Logger.Info("Processing warrantyChange command");
 
-                // Both refreshes are started without awaiting, so the command is recorded as
-                // processed before they finish, and a failure inside them is not seen by this
-                // catch.
-                _ = _dependentPluginObject.Warranty.GetWarrantyAsync(true);
-                _ = _dependentPluginObject.Warranty.GetWarrantyListAsync(true);
+                // Both refreshes are awaited, so the command is recorded as processed only once
+                // they finish, and a failure inside them reaches this catch.
+                _dependentPluginObject.Warranty.GetWarrantyAsync(true).ConfigureAwait(false).GetAwaiter().GetResult();
+                _dependentPluginObject.Warranty.GetWarrantyListAsync(true).ConfigureAwait(false).GetAwaiter().GetResult();
                 _iotDataAccess.UpdateIotCommandState(currentCommand.CommandType, currentCommand.DtVersion, command.aposDt.ToString(), false);
             }
             catch (Exception Ex)
