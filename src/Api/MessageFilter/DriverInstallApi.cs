@@ -260,7 +260,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                                     _iotResponseHandler.SendStatusMessage(RemoteScanCommand.Install, RemoteScanStatus.FileDownloaded, overallProgress, objRemoteCommandInfo);
                                     // Calls GetAwaiter without waiting, so the app-state removal
                                     // runs in the background and its failures are not seen here.
-                                    _ = _dependentPluginObject.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DriverInstallation, EScanSource.DTC).GetAwaiter();
+                                    _ = _dependentPluginObject.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DriverInstallation, EScanSource.DTC).GetAwaiter().GetResult();
                                     _ioTEventHandlers.DeregisterDriverScanProgressMessage();
 
                                     //Raising an event here to start the next in-progress command if any

@@ -363,9 +363,9 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
             if (!isMessageSentBasedOnProgressInfo)
             {
                 var passTime = DateTime.Now.Subtract(lastMessageSentTime);
-                // TimeSpan.Minutes is only the minutes part, 0-59: 67 minutes gives 7, but 60
-                // minutes gives 0. A heartbeat needs at least one earlier successful send.
-                if (passTime.Minutes >= 7 && successfulMessageSentTime != DateTime.MinValue)
+                // Seven or more minutes in all since the last send. A heartbeat needs at least one
+                // earlier successful send.
+                if (passTime.TotalMinutes >= 7 && successfulMessageSentTime != DateTime.MinValue)
                 {
                     isMessageSentBasedOnProgressInfo = true;
                 }
