@@ -110,7 +110,7 @@ namespace Iot.Tests
             Assert.Equal("{}", _fixture.Device.ReportedProperties);
 
             _fixture.Host.Scheduler.Fire(Hourly);
-            // Only these two: a command left running by an earlier test may still report.
+            // Only these: a command left running by an earlier test may still report.
             string[] sent() => _fixture.Device.Telemetry.Select(t => (string)JsonNode.Parse(t)["CommandResult"]?["DtVersion"]).Where(v => v is "1" or "2" or "3").ToArray();
             Assert.True(Wait.Until(() => sent().Length == 2));
             Assert.Equal(new[] { "1", "2" }, sent());
