@@ -64,8 +64,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
                 Logger.Debug($"Response received By IotPlugin: {JsonSerializer.Serialize(response)}");
                 // The response is forwarded only when one of its request details carries the
                 // in-progress command's request id; otherwise it is dropped without logging.
-                var matchingRequestId = response.RequestDetails.FirstOrDefault(x => x.RequestId == inProgressCmd.RequestId);
-                if (matchingRequestId != null)
+                var matchingRequestDetails = response.RequestDetails.FirstOrDefault(x => x.RequestId == inProgressCmd.RequestId);
+                if (matchingRequestDetails != null)
                 {
                     _messageRouterManager.ProcessInternalResponse(response, HandlerUtilities.GetJobDetailsInProgress());
                 }

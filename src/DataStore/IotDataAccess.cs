@@ -202,8 +202,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DataStore
                 var pendingCommand = UnitOfWork.Repository<IotCommand>().Read();
                 // Commands parked with IsWaitingForEvent = true do not count as pending. Only
                 // commands ready to run make this true.
-                var waitingForResponse = pendingCommand.FirstOrDefault(x => x.IsWaitingForEvent == false);
-                if (waitingForResponse != null) { status = true; }
+                var readyCommand = pendingCommand.FirstOrDefault(x => x.IsWaitingForEvent == false);
+                if (readyCommand != null) { status = true; }
                 UnitOfWork.CommitTransaction();
             }
             catch (Exception ex)
@@ -907,11 +907,11 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DataStore
         /// <returns>IotDeltaCommand if stored in local DB</returns>
         public IotDeltaCommand GetDeltaCommand(EIoTCommand commandType)
         {
-            IotDeltaCommand iotSettings = null;
+            IotDeltaCommand deltaCommand = null;
             try
             {
                 UnitOfWork.BeginTransaction();
-                iotSettings = UnitOfWork.Repository<IotDeltaCommand>().Read().FirstOrDefault(x => x.CommandType == commandType);
+                deltaCommand = UnitOfWork.Repository<IotDeltaCommand>().Read().FirstOrDefault(x => x.CommandType == commandType);
                 UnitOfWork.CommitTransaction();
             }
             catch (Exception ex)
@@ -919,7 +919,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DataStore
                 Logger.Error("Error occured while Getting DeltaCommand Details." + ex.Message);
                 UnitOfWork.RollbackTransaction();
             }
-            return iotSettings;
+            return deltaCommand;
         }
 
         /// <summary>

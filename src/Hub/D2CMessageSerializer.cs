@@ -172,10 +172,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
                     }
                 case IotCommandType.customAddOn:
                     {
-                        CustomAddonReported output = JsonSerializer.Deserialize<CustomAddonReported>(lookUpCommandNodeInCollection);
-                        if (output != null)
+                        CustomAddonReported customAddonReported = JsonSerializer.Deserialize<CustomAddonReported>(lookUpCommandNodeInCollection);
+                        if (customAddonReported != null)
                         {
-                            serilizedMessage = JsonSerializer.Serialize(output, NullValueTrimmingSerializer);
+                            serilizedMessage = JsonSerializer.Serialize(customAddonReported, NullValueTrimmingSerializer);
                         }
                         break;
                     }

@@ -118,12 +118,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
                 // most one DeviceClient is live. This runs inside the semaphore so that concurrent
                 // initializers cannot interleave dispose and create.
                 await DisposeIotConnectionAsync();
-                var randomNumber = new Random();
+                var random = new Random();
                 // Next(1, 1000) % 4 gives 0..3, so the sum is 4..7 and Math.Min caps it at 6. The
                 // SAS token lifetime is therefore 4, 5 or 6 hours, with 6 the most likely (it
                 // covers remainders 2 and 3). The spread keeps clients started together from
                 // renewing tokens at the same moment.
-                double sasTimeToLiveInHours = Math.Min((Convert.ToInt32((randomNumber.Next(1, 1000)) % 4)+ 4), 6);
+                double sasTimeToLiveInHours = Math.Min((Convert.ToInt32((random.Next(1, 1000)) % 4)+ 4), 6);
                 var iotHubClientOption = new ClientOptions()
                 {
                     
@@ -450,7 +450,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
                         {
                             // Get the first available message which has the first enqueue time.
                             DeviceToCloudMessage d2CMessage = _iotDataAccess.DequeueD2CMessage();
-                            SendC2DMessage(d2CMessage);
+                            SendD2CMessage(d2CMessage);
                             isMessageAvailable = _iotDataAccess.IsDeviceToCloudMessageAvailable();
                         }
                         else
@@ -477,7 +477,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
         /// <summary>
         /// Sends the given D2C message to the configured IoT hub
         /// </summary>
-        private void SendC2DMessage(DeviceToCloudMessage d2CMessage)
+        private void SendD2CMessage(DeviceToCloudMessage d2CMessage)
         {
             try
             {

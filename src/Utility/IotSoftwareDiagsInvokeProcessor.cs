@@ -510,8 +510,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 
 
                 List<SpywareDetails> spywares = new List<SpywareDetails>();
-                List<AntiVirusDetails> avFixDetailsDict = centralDataStore.GetAntiVirusFixDetailsAsync(avDetails.Id).ConfigureAwait(false).GetAwaiter().GetResult();
-                foreach (AntiVirusDetails antiVirusFixDetails in avFixDetailsDict)
+                List<AntiVirusDetails> avFixDetailsList = centralDataStore.GetAntiVirusFixDetailsAsync(avDetails.Id).ConfigureAwait(false).GetAwaiter().GetResult();
+                foreach (AntiVirusDetails antiVirusFixDetails in avFixDetailsList)
                 {
                     spywares.Add(new SpywareDetails()
                     {
@@ -523,7 +523,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                 }
 
                 securityDataDictionary["SpyWares"] = spywares;
-                securityDataDictionary["SpywareDetectedCount"] = avFixDetailsDict.Count;
+                securityDataDictionary["SpywareDetectedCount"] = avFixDetailsList.Count;
             }
 
             return securityDataDictionary;

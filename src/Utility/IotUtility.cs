@@ -172,7 +172,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
             // Commands older than the configured interval are reported as expired. If Time does
             // not parse, the value stays 0 and is read as the Unix epoch, so the command counts as
             // expired.
-            long.TryParse(commandInfo.Time.ToString(), out long remoteCommand);
+            long.TryParse(commandInfo.Time.ToString(), out long commandTime);
             DateTime unixStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             DateTime createdDateTime;
             // Ten digits or fewer are read as Unix seconds and longer values as milliseconds. For
@@ -181,11 +181,11 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
             // DateTime.Now.
             if (commandInfo.Time.ToString().Length <=10)
             {
-                createdDateTime = unixStart.AddSeconds(remoteCommand).ToLocalTime();
+                createdDateTime = unixStart.AddSeconds(commandTime).ToLocalTime();
             }
             else
             {
-                createdDateTime = unixStart.AddMilliseconds(remoteCommand).ToLocalTime();
+                createdDateTime = unixStart.AddMilliseconds(commandTime).ToLocalTime();
             }
             // When the setting is missing or zero, the interval is the 30-day default.
             int configInterval = GetTdDeadCommandTimeoutInMinutes();
@@ -297,38 +297,38 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
         /// <returns></returns>
         public EOperationType GetOperationType(RemoteScanCommand cmd)
         {
-            EOperationType source = EOperationType.NoUpdate;
+            EOperationType operationType = EOperationType.NoUpdate;
             switch (cmd)
             {
                 case RemoteScanCommand.DownloadDriver:
-                    source = EOperationType.Download;
+                    operationType = EOperationType.Download;
                     break;
                 case RemoteScanCommand.ScheduledInstall:
-                    source = EOperationType.ScheduleOfflineInstall;
+                    operationType = EOperationType.ScheduleOfflineInstall;
                     break;
                 case RemoteScanCommand.CommonUpdatesScan:
-                    source = EOperationType.Install;
+                    operationType = EOperationType.Install;
                     break;
                 case RemoteScanCommand.Scan_InventoryCollector:
-                    source = EOperationType.ScanInventoryCollector;
+                    operationType = EOperationType.ScanInventoryCollector;
                     break;
                 case RemoteScanCommand.Scan_DriverCatalog:
-                    source = EOperationType.ScanDriverCatalog;
+                    operationType = EOperationType.ScanDriverCatalog;
                     break;
                 case RemoteScanCommand.Scan_SystemInformation:
-                    source = EOperationType.ScanSystemInformation;
+                    operationType = EOperationType.ScanSystemInformation;
                     break;
                 case RemoteScanCommand.Scan_SysInfoAndInventory:
-                    source = EOperationType.ScanSysInfoAndInventory;
+                    operationType = EOperationType.ScanSysInfoAndInventory;
                     break;
                 case RemoteScanCommand.IndevicePASearch:
-                    source = EOperationType.IndevicePASearch;
+                    operationType = EOperationType.IndevicePASearch;
                     break;
                 case RemoteScanCommand.SystemRestore:
-                    source = EOperationType.SystemRestore;
+                    operationType = EOperationType.SystemRestore;
                     break;
             }
-            return source;
+            return operationType;
         }
 
         /// <summary>
@@ -672,7 +672,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
         /// <returns>IOT Code</returns>
         public static string GetIotErrorCodeFromBdbPreCheck(string bdbPreCheckErrorNumer)
         {
-            var iotErrorMessage = string.Empty;
+            var iotErrorCode = string.Empty;
             // Codes that do not parse, or that have no mapping below, give an empty string, which
             // means no end-user notification.
             if (!Enum.TryParse(bdbPreCheckErrorNumer, out EDriverUpdateErrorCode exitCode))
@@ -682,62 +682,62 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
             switch (exitCode)
             {
                 case EDriverUpdateErrorCode.BDBAvailableToBeginScanCheck:
-                    iotErrorMessage = IotCodeInformation.BdbStateUnAvailable.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateUnAvailable.Code;
                     break;
                 case EDriverUpdateErrorCode.StartingBDBBeforeScanCheck:
-                    iotErrorMessage = IotCodeInformation.BdbStateStarting.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateStarting.Code;
                     break;
                 case EDriverUpdateErrorCode.ScanOperatonAlreadyInProgressNoParallelScansPermittedTheScan:
-                    iotErrorMessage = IotCodeInformation.OperationInProgress.Code;
+                    iotErrorCode = IotCodeInformation.OperationInProgress.Code;
                     break;
                 case EDriverUpdateErrorCode.OutofBoxEnvironmentInProgress:
-                    iotErrorMessage = IotCodeInformation.BdbStateOOBEInProgress.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateOOBEInProgress.Code;
                     break;
                 case EDriverUpdateErrorCode.OOBEQuietPeriodInProgress:
-                    iotErrorMessage = IotCodeInformation.BdbStateQuietPeriodPostOOBE.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateQuietPeriodPostOOBE.Code;
                     break;
                 case EDriverUpdateErrorCode.BDBSelfUpdateRequireARestart:
                 case EDriverUpdateErrorCode.OperationFailsCatalogRestartRequired:
-                    iotErrorMessage = IotCodeInformation.SystemRestartRequiredCode.Code;
+                    iotErrorCode = IotCodeInformation.SystemRestartRequiredCode.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateSelfUpdate:
-                    iotErrorMessage = IotCodeInformation.BdbStateSelfUpdate.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateSelfUpdate.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateSelfUpdateRestartPending:
-                    iotErrorMessage = IotCodeInformation.BdbStateSelfUpdateRestartPending.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateSelfUpdateRestartPending.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateSelfUpdateStopping:
-                    iotErrorMessage = IotCodeInformation.BdbStateSelfUpdateStopping.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateSelfUpdateStopping.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateSelfUpdateStopped:
-                    iotErrorMessage = IotCodeInformation.BdbStateSelfUpdateStopped.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateSelfUpdateStopped.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateSelfUpdateRestarting:
-                    iotErrorMessage = IotCodeInformation.BdbStateSelfUpdateRestarting.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateSelfUpdateRestarting.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateApplyPendingUpdates:
-                    iotErrorMessage = IotCodeInformation.BdbStateApplyPendingUpdates.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateApplyPendingUpdates.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateStopping:
-                    iotErrorMessage = IotCodeInformation.BdbStateStopping.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateStopping.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateShuttingDown:
-                    iotErrorMessage = IotCodeInformation.BdbStateShuttingDown.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateShuttingDown.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateStopped:
-                    iotErrorMessage = IotCodeInformation.BdbStateStopped.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateStopped.Code;
                     break;
                 case EDriverUpdateErrorCode.BdbStateShutdown:
-                    iotErrorMessage = IotCodeInformation.BdbStateShutdown.Code;
+                    iotErrorCode = IotCodeInformation.BdbStateShutdown.Code;
                     break;
                 case EDriverUpdateErrorCode.SystemInformationCollectionFailed:
-                    iotErrorMessage = IotCodeInformation.BdbStatePrecheckFailed.Code;
+                    iotErrorCode = IotCodeInformation.BdbStatePrecheckFailed.Code;
                     break;
                 case EDriverUpdateErrorCode.BDBBuildNumberMismatch:
-                    iotErrorMessage = IotCodeInformation.BdbStatePluginNotLoaded.Code;
+                    iotErrorCode = IotCodeInformation.BdbStatePluginNotLoaded.Code;
                     break;
             }
-            return iotErrorMessage;
+            return iotErrorCode;
         }
 
         /// <summary>
@@ -804,7 +804,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
         public int GetTdDeadCommandTimeoutInMinutes()
         {
             // When the setting is missing or "0", this returns the default of 43200 minutes.
-            int option = DomainModel.IotConstants.TdDeadCommandTimeoutInMinutes;
+            int timeoutInMinutes = DomainModel.IotConstants.TdDeadCommandTimeoutInMinutes;
             string iotDeadCommandValue = this._dependentPluginObject.CentralDataStore.GetAppSettingsValueAsync(EAppSetting.RemoteActionCommandExpiryInterval).GetAsyncResult();
             // Convert.ToInt32 throws FormatException or OverflowException on a non-numeric or
             // out-of-range setting, and nothing here catches it.
@@ -814,12 +814,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
             }
             else
             {
-                option = Convert.ToInt32(iotDeadCommandValue);
+                timeoutInMinutes = Convert.ToInt32(iotDeadCommandValue);
                 // The setting is stored in days and converted to minutes. For example, 2 becomes 2
                 // * 24 * 60 = 2880 minutes.
-                option = option * 24 * 60;
+                timeoutInMinutes = timeoutInMinutes * 24 * 60;
             }
-            return option;
+            return timeoutInMinutes;
         }
 
         /// <summary>
@@ -897,8 +897,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 
         public static T1 GetDesiredPropertyCommandInfo<T1>(Microsoft.Azure.Devices.Shared.TwinCollection desiredProperties, string lookupNodeName) where T1: class
         {
-            T1 twinCollectionKeyInfo2;
-            twinCollectionKeyInfo2 = default(T1);
+            T1 twinCollectionKeyInfo;
+            twinCollectionKeyInfo = default(T1);
             try
             {
                 if (desiredProperties.Contains(lookupNodeName))
@@ -906,14 +906,14 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                     // The node is deserialized from its JSON text. A missing node or a
                     // deserialization failure gives null, and failures are logged rather than
                     // thrown.
-                    twinCollectionKeyInfo2 = JsonSerializer.Deserialize<T1>(desiredProperties[lookupNodeName].ToString());
+                    twinCollectionKeyInfo = JsonSerializer.Deserialize<T1>(desiredProperties[lookupNodeName].ToString());
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error("Error occurred while getting CommercialDtcCommandInfo from desired properties. " + ex.Message);
             }
-            return twinCollectionKeyInfo2;
+            return twinCollectionKeyInfo;
         }
 
         public static EScanSource GetOriginScanSource(EScanSource originalScour, RemoteCommandInfo commandInfo)

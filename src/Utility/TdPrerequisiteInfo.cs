@@ -24,20 +24,20 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 		{
 			get
 			{
-				bool flag = false;
+				bool isRebootNotificationSuppressed = false;
 				// Reboot suppression applies only while remote configuration is enabled; if it is
 				// off, the second preference is never read and the result stays false.
-				string asyncResult = _dependentPluginObject.CentralDataStore.GetPreferenceValueAsync(EPreference.TdRemoteConfigEnabled).GetAsyncResult();
-				Logger.Info("Td Supress remote Notification: " + asyncResult);
-				if (asyncResult.EqualsIgnoreCase("True"))
+				string tdRemoteConfigEnabled = _dependentPluginObject.CentralDataStore.GetPreferenceValueAsync(EPreference.TdRemoteConfigEnabled).GetAsyncResult();
+				Logger.Info("Td Supress remote Notification: " + tdRemoteConfigEnabled);
+				if (tdRemoteConfigEnabled.EqualsIgnoreCase("True"))
 				{
 					if (_dependentPluginObject.CentralDataStore.GetPreferenceValueAsync(EPreference.TdRemoteSuppressRebootNotification).GetAsyncResult().EqualsIgnoreCase("True"))
 					{
-						flag = true;
+						isRebootNotificationSuppressed = true;
 					}
-					Logger.Info($"Td Supress Reboot Notification: {flag}");
+					Logger.Info($"Td Supress Reboot Notification: {isRebootNotificationSuppressed}");
 				}
-				return flag;
+				return isRebootNotificationSuppressed;
 			}
 		}
 		public bool TdSuppressRemoteScanNotification
@@ -59,9 +59,9 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 		{
 			get
 			{
-				string asyncResult = _dependentPluginObject.CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.IsDeRegistered).GetAsyncResult();
-				Logger.Info("Td device de-registration status: " + asyncResult);
-				return asyncResult.EqualsIgnoreCase("true");
+				string deRegistrationStatus = _dependentPluginObject.CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.IsDeRegistered).GetAsyncResult();
+				Logger.Info("Td device de-registration status: " + deRegistrationStatus);
+				return deRegistrationStatus.EqualsIgnoreCase("true");
 			}
 		}
 		public bool TdCriticalAlertExist
@@ -90,16 +90,16 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 				// raise the result to true, never clear it.
 				bool result = _dependentPluginObject.CentralDataStore.IsUIConnectedAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
 					.GetResult();
-				List<StateInfo> list = _dependentPluginObject.CentralDataStore.GetCurrentAppStateAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
+				List<StateInfo> appStates = _dependentPluginObject.CentralDataStore.GetCurrentAppStateAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
 					.GetResult();
 				// Busy when any state is a tenant workload, is owned by the plugin or task
 				// provider, or is owned by the application while its UI is busy. A null state list
 				// leaves the UI result unchanged.
-				if (list != null && list.Any((StateInfo x) => x.OperationType == EOperationType.TenantWorkload || x.CurrentOwner == EScanSource.Plugin || x.CurrentOwner == EScanSource.TaskProvider || (x.CurrentOwner == EScanSource.Application && x.IsUIBusy)))
+				if (appStates != null && appStates.Any((StateInfo x) => x.OperationType == EOperationType.TenantWorkload || x.CurrentOwner == EScanSource.Plugin || x.CurrentOwner == EScanSource.TaskProvider || (x.CurrentOwner == EScanSource.Application && x.IsUIBusy)))
 				{
 					// Only the first state's context is logged, which need not be the entry that
 					// matched.
-					Logger.Info($"UI is busy due to launchContext: {list?.FirstOrDefault()?.Context}");
+					Logger.Info($"UI is busy due to launchContext: {appStates?.FirstOrDefault()?.Context}");
 					result = true;
 				}
 				return result;
@@ -149,13 +149,13 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 		{
 			get
 			{
-				CustomCatalogDetails result = _dependentPluginObject.CentralDataStore.GetCustomCatalogDetailsAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
+				CustomCatalogDetails customCatalogDetails = _dependentPluginObject.CentralDataStore.GetCustomCatalogDetailsAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
 					.GetResult();
-				if (result == null)
+				if (customCatalogDetails == null)
 				{
 					return false;
 				}
-				return result.DCRMEnabled;
+				return customCatalogDetails.DCRMEnabled;
 			}
 		}
 		/// <summary>
@@ -165,27 +165,27 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 		/// </summary>
 		private List<DriverInstallDetails> GetLastInstalledDriverDetails()
 		{
-			List<DriverInstallDetails> list = new List<DriverInstallDetails>();
+			List<DriverInstallDetails> lastInstalledDriverDetails = new List<DriverInstallDetails>();
 			try
 			{
-				List<Torritix.DordeTor.Client.DomainModel.DriverUpdate.DriverScanDetails> list2 = _dependentPluginObject.CentralDataStore.GetAllLastScanDriverDetailsAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
+				List<DriverScanDetails> lastScanDriverDetails = _dependentPluginObject.CentralDataStore.GetAllLastScanDriverDetailsAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
 					.GetResult()
 					.ToList();
-				List<DriverInstallDetails> list3 = _dependentPluginObject.CentralDataStore.GetDriverInstallDetailsAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
+				List<DriverInstallDetails> driverInstallDetails = _dependentPluginObject.CentralDataStore.GetDriverInstallDetailsAsync().ConfigureAwait(continueOnCapturedContext: false).GetAwaiter()
 					.GetResult()
 					.ToList();
-				if (list2 == null || list3 == null)
+				if (lastScanDriverDetails == null || driverInstallDetails == null)
 				{
-					return list;
+					return lastInstalledDriverDetails;
 				}
-				foreach (Torritix.DordeTor.Client.DomainModel.DriverUpdate.DriverScanDetails details in list2)
+				foreach (DriverScanDetails details in lastScanDriverDetails)
 				{
 					// LastOrDefault picks the latest matching entry, assuming the install details
 					// are stored in chronological order.
-					DriverInstallDetails item = list3?.Where((DriverInstallDetails x) => x.DriverScanDetails.RecordID.Equals(details.RecordID))?.LastOrDefault();
-					if (item != null)
+					DriverInstallDetails lastInstallDetails = driverInstallDetails?.Where((DriverInstallDetails x) => x.DriverScanDetails.RecordID.Equals(details.RecordID))?.LastOrDefault();
+					if (lastInstallDetails != null)
 					{
-						list.Add(item);
+						lastInstalledDriverDetails.Add(lastInstallDetails);
 					}
 				}
 			}
@@ -193,7 +193,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
 			{
 				Logger.Error("Exception at GetLastInstalledDriverDetails " + ex.Message);
 			}
-			return list;
+			return lastInstalledDriverDetails;
 		}
 	}
 }

@@ -192,25 +192,25 @@ namespace Torritix.DordeTor.Client.DataStore
 
         private sealed class SessionRepository<TEntity> : IRepository<TEntity> where TEntity : class
         {
-            private readonly ISession _s;
+            private readonly ISession _session;
 
-            public SessionRepository(ISession session) => _s = session;
+            public SessionRepository(ISession session) => _session = session;
 
-            public IEnumerable<TEntity> Read() => _s.Query<TEntity>().ToList();
+            public IEnumerable<TEntity> Read() => _session.Query<TEntity>().ToList();
 
-            public IEnumerable<TEntity> Filter(Expression<Func<TEntity, bool>> predicate) => _s.Query<TEntity>().Where(predicate).ToList();
+            public IEnumerable<TEntity> Filter(Expression<Func<TEntity, bool>> predicate) => _session.Query<TEntity>().Where(predicate).ToList();
 
-            public void Create(TEntity entity) => _s.Save(entity);
+            public void Create(TEntity entity) => _session.Save(entity);
 
-            public void Update(TEntity entity) => _s.Update(entity);
+            public void Update(TEntity entity) => _session.Update(entity);
 
-            public void Delete(TEntity entity) => _s.Delete(entity);
+            public void Delete(TEntity entity) => _session.Delete(entity);
 
             public void Delete(IEnumerable<TEntity> entities)
             {
                 foreach (var e in entities.ToList())
                 {
-                    _s.Delete(e);
+                    _session.Delete(e);
                 }
             }
         }

@@ -110,7 +110,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                 if (ProcessErrorFromResponse(message, scanCompleted, commandInfo))
                 {
                     _ioTEventHandlers.DeregisterHardwareScanProgressMessage();
-                    this.StartSoftwareDiagsTerminateTimer();
+                    this.StartHardwareDiagsTerminateTimer();
                     return;
                 }
 
@@ -122,7 +122,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                     // leak into the next failed scan.
                     isRecommendationAvailable = false;
                     ResetAllMessageSentFlags();
-                    this.StartSoftwareDiagsTerminateTimer();
+                    this.StartHardwareDiagsTerminateTimer();
                 }
                 else
                 {
@@ -407,7 +407,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
         /// Creates the terminate timer only once; repeated calls while it is running do not restart
         /// the 600-second (10-minute) countdown.
         /// </summary>
-        private void StartSoftwareDiagsTerminateTimer()
+        private void StartHardwareDiagsTerminateTimer()
         {
             //Create and Start Timer.
             if (_terminateTimer == null)

@@ -28,8 +28,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
         /// The query is split around the message ids, which are inserted as a JSON array between
         /// the two parts.
         /// </summary>
-        private readonly string _dtcApiQuery1 = "{getRemoteActionMessages(filters: {msgId:";       
-        private readonly string _dtcApiQuery2 = "}) {cmd config{retry sendProgress timeout}messageId params}}";
+        private readonly string _dtcApiQueryPrefix = "{getRemoteActionMessages(filters: {msgId:";       
+        private readonly string _dtcApiQuerySuffix = "}) {cmd config{retry sendProgress timeout}messageId params}}";
         #endregion Private Variables
 
         #region Constructor
@@ -55,7 +55,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
 
             try
             {
-                var requestQuery = _dtcApiQuery1 + GetMessageIdsFromCommercialDtcCommand(commercialDtcCommand) + _dtcApiQuery2;
+                var requestQuery = _dtcApiQueryPrefix + GetMessageIdsFromCommercialDtcCommand(commercialDtcCommand) + _dtcApiQuerySuffix;
 
                 DtcGraphQlQuery dtcApiQuery = new DtcGraphQlQuery
                 {

@@ -37,17 +37,17 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 InProgressCommand inProgressIoTCommand = _iotDataAccess.GetInProgressCommand();
                 if (inProgressIoTCommand == null)
                     return;
-                AssetChange assetAssetChange =
+                AssetChange assetChange =
                     JsonSerializer.Deserialize<AssetChange>(inProgressIoTCommand.Command);
                 // The registration time is the deduplication key, so a repeated push with the same
                 // regDt is skipped.
-                if (_iotDataAccess.IsCommandAlreadyProcessed(inProgressIoTCommand.CommandType, assetAssetChange.regDt.ToString()))
+                if (_iotDataAccess.IsCommandAlreadyProcessed(inProgressIoTCommand.CommandType, assetChange.regDt.ToString()))
                     return;
 
                 // The refresh is awaited, so a failure inside it is caught here and success is
                 // logged only once it finishes.
                 _dependentPluginObject.RegistrationManager.GetAssetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                _iotDataAccess.UpdateIotCommandState(inProgressIoTCommand.CommandType, inProgressIoTCommand.DtVersion, assetAssetChange.regDt.ToString(), false);
+                _iotDataAccess.UpdateIotCommandState(inProgressIoTCommand.CommandType, inProgressIoTCommand.DtVersion, assetChange.regDt.ToString(), false);
 
                 Logger.Info("Successfully Processed AssetDetails iot push");
             }

@@ -164,7 +164,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             TdPrerequisiteInformation ??= IotServiceContainer.ServiceProvider.GetService(typeof(ITdPrerequisiteInfo)) as ITdPrerequisiteInfo;
             // The prerequisite type is worked out before ValidatePrerequisite runs, and the switch
             // below relies on it.
-            var iotPrerequisiteToPushRemoteActionTriggerdSrc = _iotUtility.PrerequisiteToPushRemoteActionNotificationForTd(TdPrerequisiteInformation, remoteCommand);
+            var prerequisiteType = _iotUtility.PrerequisiteToPushRemoteActionNotificationForTd(TdPrerequisiteInformation, remoteCommand);
             if (!ValidatePrerequisite(remoteCommand))
             {
                 return;
@@ -176,7 +176,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
 
             // A TD-originated command with remote action disabled runs at once, with no user
             // prompt.
-            if (iotPrerequisiteToPushRemoteActionTriggerdSrc == EPrerequisiteType.RemoteActionDisabled && IsCommandOriginatedFromTd(remoteCommand))
+            if (prerequisiteType == EPrerequisiteType.RemoteActionDisabled && IsCommandOriginatedFromTd(remoteCommand))
             {
                 Logger.Info("Remote action disabled, hence executing DTC command without notification");
                 RegisterEventToExecute(remoteCommand, PassiveNotificationAgentEventType.ExecuteWithoutNotification);
@@ -202,7 +202,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             // NotificationFlag leave the success code in place, so ValidateErrorCode does nothing
             // for them.
             var iotErrorCode = IotCodeInformation.SuccessCode;
-            switch (iotPrerequisiteToPushRemoteActionTriggerdSrc)
+            switch (prerequisiteType)
             {
                 case EPrerequisiteType.DMAQuietMode:
                     iotErrorCode = IotCodeInformation.TimeOutCode;
@@ -233,7 +233,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     PushPassiveTdScanNotification(remoteCommand);
                     break;
             };
-            ValidateErrorCode(iotErrorCode, remoteCommand, iotPrerequisiteToPushRemoteActionTriggerdSrc);
+            ValidateErrorCode(iotErrorCode, remoteCommand, prerequisiteType);
         }
 
         /// <summary>
@@ -242,8 +242,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
         /// </summary>
         private void DeleteCustomCatalogFiles()
         {
-            var centralDataStorePath = _dependentPluginObject.CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-            var programDataDirPath = centralDataStorePath?.ProgramDataDir;
+            var installDetails = _dependentPluginObject.CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            var programDataDirPath = installDetails?.ProgramDataDir;
             string customDriverCatalogDirPath = FolderPath.GetFolderPath(EFeaurePath.CustomDriverCatalogDir, programDataDirPath);
             if (Directory.Exists(customDriverCatalogDirPath))
             {

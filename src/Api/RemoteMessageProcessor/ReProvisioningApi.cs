@@ -47,9 +47,9 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 {
                     return;
                 }
-                CloudToDeviceMessage remoteScanResponse = JsonSerializer.Deserialize<CloudToDeviceMessage>(inprogresscommand.Command);
+                CloudToDeviceMessage reProvisioningCommand = JsonSerializer.Deserialize<CloudToDeviceMessage>(inprogresscommand.Command);
                 //Add delay
-                Logger.Debug($"Processing Re-provisioning command : {remoteScanResponse}");
+                Logger.Debug($"Processing Re-provisioning command : {reProvisioningCommand}");
                 _dependentPluginObject.CentralDataStore.UpdateConnectionStringAsync(string.Empty).ConfigureAwait(false).GetAwaiter().GetResult();
                 // Blocks until the hub connection has stopped, so the delayed callback is only
                 // scheduled once the device is disconnected.
@@ -58,7 +58,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 // after 300000 ms (five minutes).
                 handle = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false),
                                          UpdateConnectionString,
-                                         remoteScanResponse,
+                                         reProvisioningCommand,
                                          Convert.ToInt32(TimeSpan.FromMinutes(5).TotalMilliseconds),
                                          true);
                 // The command is done once the wait is armed, so the queue moves on.

@@ -255,13 +255,13 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             {
                 //check if remote actions for sprinklr user is blocked from VA
                 string sprinklrUserId = commandInfo.userId + commandInfo.channel.ToString() + "Denied";
-                IotCommandState obj = _iotDataAccess.GetIotCommandState(sprinklrUserId, EIoTCommand.RemoteAction);
-                if (obj != null && obj.UniqueField == sprinklrUserId)
+                IotCommandState blockedUserState = _iotDataAccess.GetIotCommandState(sprinklrUserId, EIoTCommand.RemoteAction);
+                if (blockedUserState != null && blockedUserState.UniqueField == sprinklrUserId)
                 {
                     // A block lasts 6 hours from when it was recorded; once that window has passed
                     // the command goes ahead even though the record remains. Example: blocked at
                     // 10:00, commands are dropped until 16:00.
-                    if (obj.CreatedDate.ConvertToSystemDateTimeFromUnixTimeStamp().AddHours(6) > DateTime.Now)
+                    if (blockedUserState.CreatedDate.ConvertToSystemDateTimeFromUnixTimeStamp().AddHours(6) > DateTime.Now)
                     {
                         Logger.Info("Remote Actions from VA is blocked for this user for now");
                         _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Failed);
