@@ -723,7 +723,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
             // The same new request id is written to ScanningData, passed to the readiness call and
             // placed in the Execute command. All three must agree for progress to be tied to this
             // scan.
-            string requestId = System.Guid.NewGuid().ToString();
+            string requestId = Guid.NewGuid().ToString();
             ScanningData.ScanRequestId = requestId;
             IotScanReadinessAsync(requestId);
 
@@ -1475,7 +1475,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
 
             RemoteCommandInfo remoteCommandInfo = GetInProgressRemoteActionInfo();
 
-            string requestId = System.Guid.NewGuid().ToString();
+            string requestId = Guid.NewGuid().ToString();
             ScanningData.ScanRequestId = requestId;
             IotScanReadinessAsync(requestId);
 
@@ -1512,17 +1512,17 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
                 case ENotificationName.SystemRestoreFirstConsentAfterTwoHours:
                 case ENotificationName.SystemRestoreInformation:
                 this.Logger.Info("User declined system restore");
-                ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo.CancelSystemRestore);
+                ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo.CancelSystemRestore);
                 break;
 
                 case ENotificationName.SystemRestoreConsentAfterTwoHours:
                 this.Logger.Info("User did not provide consent for system restore");
-                ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo.DisallowSystemRestore);
+                ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo.DisallowSystemRestore);
                 break;
 
                 case ENotificationName.AcDisconnectForSystemRestore:
                 this.Logger.Info("User opted for restarting system now.");
-                ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo.RestartNowSystemRestore);
+                ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo.RestartNowSystemRestore);
                 break;
             }
 
@@ -1550,17 +1550,17 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
                 case ENotificationName.SystemRestoreFirstConsentAfterTwoHours:
                 case ENotificationName.SystemRestoreConsentAfterTwoHours:
                 this.Logger.Info("User consent received for system restore");
-                ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo.ExecuteSystemRestore);
+                ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo.ExecuteSystemRestore);
                 break;
 
                 case ENotificationName.SystemRestoreInformation:
                 this.Logger.Info("User chose to defer system restore");
-                ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo.DeferSystemRestore);
+                ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo.DeferSystemRestore);
                 break;
 
                 case ENotificationName.AcDisconnectForSystemRestore:
                 this.Logger.Info("User opted for restarting system later.");
-                ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo.RestartLaterSystemRestore);
+                ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo.RestartLaterSystemRestore);
                 break;
             }
 
@@ -1594,14 +1594,14 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
         /// <param name="e"></param>
         private void InitiateSystemRestoreProcess(object sender, EventManagerArgs e) {
             this.Logger.Info("StartSystemRestoreProcess event started");
-            ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo.InitiateSystemRestore);
+            ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo.InitiateSystemRestore);
         }
 
         /// <summary>
         /// Process command for system restore
         /// </summary>
         /// <param name="systemRestoreCommandInfo">system restore command details</param>
-        private void ProcessSystemRestoreInternalRequest(Plugin.Iot.DomainModel.SystemRestoreCommandInfo systemRestoreCommandInfo) {
+        private void ProcessSystemRestoreInternalRequest(SystemRestoreCommandInfo systemRestoreCommandInfo) {
             // Button clicks and agent events are ignored when no system restore command is in
             // progress.
             SystemRestoreCommand systemRestoreCommand = GetInProgressSystemRestoreCommand();

@@ -82,7 +82,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DataStore
                 var commmands = UnitOfWork.Repository<IotCommand>().Read();
                 // The lowest Priority value is taken first. Rows with equal priority come out in
                 // whatever order Read returns them. Rows parked for an event wait for it.
-                var command = commmands?.Where(x => !x.IsWaitingForEvent).OrderBy(x => x.Priority).FirstOrDefault<IotCommand>();
+                var command = commmands?.Where(x => !x.IsWaitingForEvent).OrderBy(x => x.Priority).FirstOrDefault();
 
                 //Check any inprogress command is available. Do not pick up the new job if cmd is not completed/failed
                 var inProgressCommands = UnitOfWork.Repository<InProgressCommand>().Read();

@@ -123,11 +123,11 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
                 // SAS token lifetime is therefore 4, 5 or 6 hours, with 6 the most likely (it
                 // covers remainders 2 and 3). The spread keeps clients started together from
                 // renewing tokens at the same moment.
-                double sasTimeToLiveInHours = Math.Min((Convert.ToInt32((random.Next(1, 1000)) % 4)+ 4), 6);
+                int sasTimeToLiveInHours = Math.Min(((random.Next(1, 1000) % 4)+ 4), 6);
                 var iotHubClientOption = new ClientOptions()
                 {
                     
-                    SasTokenTimeToLive = new TimeSpan((int)sasTimeToLiveInHours, 0, 0),
+                    SasTokenTimeToLive = new TimeSpan(sasTimeToLiveInHours, 0, 0),
                    
                 };
 
@@ -359,7 +359,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
         /// Method that handles iot hub cloud to device message 
         /// </summary>
         /// <param name="message">The cloud to device message</param>
-        private async Task RecieveCloudToDeviceMessageAsync(Microsoft.Azure.Devices.Client.Message message, object userContext)
+        private async Task RecieveCloudToDeviceMessageAsync(Message message, object userContext)
         {
             string command;
             try
@@ -505,7 +505,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Hub
                         // the exception is raised after the send, so no state entry is written.
                         TelemetryInfo telemetryInfoData = JsonSerializer.Deserialize<TelemetryInfo>(d2CMessage.Message);
                         // The bytes are produced by UTF-8 encoding, as the header says.
-                        Microsoft.Azure.Devices.Client.Message azureMessage = new Microsoft.Azure.Devices.Client.Message(Encoding.UTF8.GetBytes(d2CMessage.Message));
+                        Message azureMessage = new Message(Encoding.UTF8.GetBytes(d2CMessage.Message));
                         azureMessage.ContentEncoding = "utf-8";
                         azureMessage.ContentType = "application/json";
                         IotDeviceClient.SendEventAsync(azureMessage).ConfigureAwait(false).GetAwaiter().GetResult();

@@ -16,12 +16,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
         /// <summary>
         /// Provides a pluginResolver
         /// </summary>
-        private readonly Torritix.DordeTor.Client.ServiceRegistry.IPluginResolver _pluginResolver = null;
+        private readonly IPluginResolver _pluginResolver = null;
 
         /// <summary>
         /// Provides a agent
         /// </summary>
-        private readonly Torritix.Client.Framework.Interfaces.IAgent _iotAgent = null;
+        private readonly IAgent _iotAgent = null;
 
         /// <summary>
         /// Reference to DataAccess object

@@ -5,7 +5,6 @@ using Torritix.Client.Framework.Interfaces;
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.DomainModel.DriverUpdate;
 using Torritix.DordeTor.Client.DomainModel.Iot;
-using DriverScanDetails = Torritix.DordeTor.Client.DomainModel.DriverUpdate.DriverScanDetails;
 
 namespace Torritix.DordeTor.Client.AgentContracts
 {

@@ -71,7 +71,7 @@ namespace Torritix.DordeTor.Client.DiagsHelper
         public EHwDiagScanResults GetHWDiagResultKeyCategory(string resultKey)
         {
             Record(nameof(GetHWDiagResultKeyCategory));
-            return Enum.TryParse(resultKey, true, out EHwDiagScanResults result) || Enum.TryParse("Inconclusive", out result) ? result : default;
+            return Enum.TryParse(resultKey, true, out EHwDiagScanResults result) ? result : EHwDiagScanResults.Inconclusive;
         }
 
         public List<string> GetFailureErrorCodes(DiagsRunningInformation diagsRunningInformation)

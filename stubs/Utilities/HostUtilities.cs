@@ -105,7 +105,7 @@ namespace Torritix.DordeTor.Client.Utilities
     /// <summary>Answers <see cref="Status"/> (Connected unless set).</summary>
     public class NetworkConnectionChecker : INetworkConnectionChecker
     {
-        public static NetworkStatus Status { get; set; } = Enum.Parse<NetworkStatus>("Connected");
+        public static NetworkStatus Status { get; set; } = NetworkStatus.Connected;
 
         public NetworkStatus IsNetworkAvailable()
         {

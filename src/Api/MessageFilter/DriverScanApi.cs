@@ -196,7 +196,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
 
             // Only error numbers that map to an IoT code count; an unmapped number falls through
             // to normal handling.
-            string iotErrorCode = IotUtility.GetIotErrorCodeFromBdbPreCheck(errorDetails.ErrorNumber.ToString());
+            string iotErrorCode = IotUtility.GetIotErrorCodeFromBdbPreCheck(errorDetails.ErrorNumber);
 
             if (String.IsNullOrEmpty(iotErrorCode))
             {

@@ -89,7 +89,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
                 isEventRegistered = true;
                 this.Logger.Info("Scheduled system reboot registration done.");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any failure from either registration step reports false, even if the scheduler
                 // job was already registered.
@@ -108,7 +108,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
             Logger.Info("Rebooting system after driver installation");
             // Runs the system shutdown tool from the system directory with "-r", which restarts
             // rather than powers off.
-            _serviceWindowLauncher.StartProcess(System.IO.Path.Combine(System.Environment.SystemDirectory, "ShutDown"), "-r", true, null, null);
+            _serviceWindowLauncher.StartProcess(Path.Combine(Environment.SystemDirectory, "ShutDown"), "-r", true, null, null);
         }
 
         #endregion Interface implementation

@@ -31,7 +31,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
         private readonly IEApiKeyProvider _keyProvider;
         private readonly IEncryptionDecryption _encryptorDecryptor;
         private readonly ICertificateUtility _certificateUtility;
-        private readonly Torritix.DordeTor.Client.Logger.ILogger _logger = LogManager.GetLogger(typeof(TdRestInterface));
+        private readonly ILogger _logger = LogManager.GetLogger(typeof(TdRestInterface));
 
         #region CONSTRUCTOR
 
@@ -96,7 +96,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
 
                 var clientVersion = _dependentPluginObject.CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 var subclientTypeString = _dependentPluginObject.CentralDataStore.GetSubClientTypeAsync().GetAsyncResult(false).ToString();
-                var headerValuePair = new System.Collections.Generic.Dictionary<string, string>
+                var headerValuePair = new Dictionary<string, string>
                 {
                     {"ClientVersion", clientVersion.Version },
                     { "SubClientType", subclientTypeString },
@@ -121,7 +121,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
                 return true;
 
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _logger.Error($"Error while sending reboot message to SATD: {ex.Message}.");
             }
@@ -135,7 +135,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
         /// Returns either both the Authorization and apikey headers or an empty dictionary, never
         /// just one of them.
         /// </summary>
-        private System.Collections.Generic.Dictionary<string, string> GetRebootApiHeaders()
+        private Dictionary<string, string> GetRebootApiHeaders()
         {
             var installDetail = _dependentPluginObject.CentralDataStore.GetInstallDetailsAsync().GetAsyncResult(false);
             // The gateway API key is chosen by the installed build.
@@ -143,15 +143,15 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
             if (string.IsNullOrEmpty(apiKey))
             {
                 _logger.Error("Failed to fetch the SATD Gateway API key.");
-                return new System.Collections.Generic.Dictionary<string, string>();
+                return new Dictionary<string, string>();
             }
             string jwt = _dependentPluginObject.MyAccount.GetAccessTokenAsync().GetAsyncResult(false);
             if (string.IsNullOrEmpty(jwt))
             {
                 _logger.Error("Failed to get JWT.");
-                return new System.Collections.Generic.Dictionary<string, string>();
+                return new Dictionary<string, string>();
             }
-            return new System.Collections.Generic.Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 {"Authorization", "Bearer " + jwt },
                 { "apikey", apiKey }

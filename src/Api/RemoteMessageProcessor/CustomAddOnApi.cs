@@ -61,8 +61,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     // An add-on runs when it has no processed record, or when its record's
                     // CreatedDate is older than the window. For example, with a window of 24, a
                     // record must be older than 24 hours.
-                    if ((_iotDataAccess.GetProcessedCommand(DomainModel.EIoTCommand.customAddOn, id) == null) ||
-                     (_iotDataAccess.GetProcessedCommand(DomainModel.EIoTCommand.customAddOn, id).CreatedDate <
+                    if ((_iotDataAccess.GetProcessedCommand(EIoTCommand.customAddOn, id) == null) ||
+                     (_iotDataAccess.GetProcessedCommand(EIoTCommand.customAddOn, id).CreatedDate <
                       DateTime.Now.AddHours(-customAddonTimeOut).ToUnixTimeStamp()))
                     {
                         addonsToProcess.Add(id);

@@ -46,10 +46,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 }
 
                 _logger.Info("Processing DataSanitization command");
-                string command = inProgressIoTCommand.Command;
-
                 DataErase? sanitizationModel =
-                    JsonSerializer.Deserialize<DataErase>(command);
+                    JsonSerializer.Deserialize<DataErase>(inProgressIoTCommand.Command);
                 // The acknowledgement goes out before the wipe starts, so the hub hears back even
                 // if sanitization runs long or fails later.
                 SendAcknowledgementToIot(sanitizationModel.Source);
@@ -62,7 +60,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 // The whole command text is the stored key, so an identical payload is recorded as
                 // the same command.
                 _iotDataAccess.UpdateIotCommandState(EIoTCommand.DataErase, inProgressIoTCommand.DtVersion,
-                    inProgressIoTCommand.Command.ToString(), false);
+                    inProgressIoTCommand.Command, false);
             }
             catch (Exception exception)
             {

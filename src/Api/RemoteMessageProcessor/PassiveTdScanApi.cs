@@ -950,7 +950,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
         private static SoftwareScanRequest GetSoftWareScanRequest(EApiMessageId scanName, string requestId)
         {
             HandlerUtilities.AddJobDetails(requestId, scanName);
-            var softwareScanRequest = new SoftwareScanRequest
+            return new SoftwareScanRequest
             {
                 RequestDetails = new RequestDetails
                 {
@@ -962,7 +962,6 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 Chatbot = false,
                 TriggerSourceSessionId = CreateGuid.GenerateSessionId(CreateGuid.SessionIdKey.ProactiveSessionId)
             };
-            return softwareScanRequest;
         }
 
         /// <summary>

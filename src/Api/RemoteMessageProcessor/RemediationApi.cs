@@ -44,8 +44,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 if (inProgressIoTCommand == null)
                     return;
                 var serializeOptions = JsonSerializerOptionsUtility.JsonPropertySerializeOptions();
-                DomainModel.Remediation remediationCommand =
-                   JsonSerializer.Deserialize<DomainModel.Remediation>(inProgressIoTCommand.Command, serializeOptions);               
+                Remediation remediationCommand =
+                   JsonSerializer.Deserialize<Remediation>(inProgressIoTCommand.Command, serializeOptions);               
                 // The reported payload is a list, so the single source is wrapped to match it.
                 List<RemoteActionTriggerdSource> remoteActionTriggerdSources = new List<RemoteActionTriggerdSource>() {remediationCommand.Source};
                 // Not awaited, so the acknowledgement and state update follow at once, and errors
@@ -54,8 +54,8 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 SendAcknowledgementToIot(remoteActionTriggerdSources);
                 // The full command text is the stored key, so only an identical payload matches
                 // this record.
-                _iotDataAccess.UpdateIotCommandState(EIoTCommand.remediation!,
-                    inProgressIoTCommand.DtVersion, inProgressIoTCommand.Command.ToString(), false);
+                _iotDataAccess.UpdateIotCommandState(EIoTCommand.remediation,
+                    inProgressIoTCommand.DtVersion, inProgressIoTCommand.Command, false);
             }
             catch (Exception exception)
             {

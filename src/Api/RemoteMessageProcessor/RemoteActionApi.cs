@@ -94,12 +94,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 {
                     return;
                 }
-                commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command, (JsonSerializerOptions)null);
+                commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command);
                 // An unknown or null stored status falls back to the enum default instead of
                 // failing.
                 commandInfo.Status = (Enum.TryParse<RemoteScanStatus>(inProgressCommand.Status, out RemoteScanStatus result) ? result : default(RemoteScanStatus));
                 commandInfo.DtVersion = inProgressCommand.DtVersion;
-                Logger.Info("Processing RemoteAction Cmd: " + JsonSerializer.Serialize<RemoteCommandInfo>(commandInfo, (JsonSerializerOptions)null));
+                Logger.Info("Processing RemoteAction Cmd: " + JsonSerializer.Serialize(commandInfo));
                 HandleRemoteAction(commandInfo);
             }
             catch (Exception ex)
@@ -157,8 +157,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                         Progress = null
                     });
                     _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Pending);
-                    FusDetails fileUploadResult = null;
-                    _iotFileUploadManager.TryUploadCollections(commandInfo, out fileUploadResult);
+                    _iotFileUploadManager.TryUploadCollections(commandInfo, out FusDetails fileUploadResult);
                     // Only UPLOAD_SUCCESS with a result counts as success; a null result or any
                     // other status is reported as Invalid.
                     if (fileUploadResult != null && fileUploadResult.UploadStatus == EUploadStatus.UPLOAD_SUCCESS)
@@ -273,7 +272,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 // Equal or older DtVersions leave the reminder in place.
                 if (sprinklrReminderCmd != null && sprinklrReminderCmd.DtVersion < commandInfo.DtVersion)
                 {
-                    _iotDataAccess.DeleteCommandState(EIoTCommand.RemoteAction, JsonSerializer.Deserialize<RemoteCommandInfo>(sprinklrReminderCmd.Command, (JsonSerializerOptions)null).msgId, sprinklrReminderCmd.DtVersion);
+                    _iotDataAccess.DeleteCommandState(EIoTCommand.RemoteAction, JsonSerializer.Deserialize<RemoteCommandInfo>(sprinklrReminderCmd.Command).msgId, sprinklrReminderCmd.DtVersion);
                     sprinklrReminderCmd = null;
                     CancelReminderEventForSprinklr();
                 }
@@ -283,7 +282,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             if (!CheckSecurityScanDoneorNotIfRemovePuptriggered(commandInfo))
                 return;
 
-            Logger.Info("Processing RemoteAction Cmd: " + JsonSerializer.Serialize(commandInfo, (JsonSerializerOptions)null));
+            Logger.Info("Processing RemoteAction Cmd: " + JsonSerializer.Serialize(commandInfo));
             // Reminders skip the Pending status, since it was already sent for the original
             // command.
             if (!IsSprinklrReminderCommand(commandInfo))
@@ -339,7 +338,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                         // is sent a ScanTimerClick request carrying the stored RequestID.
                         string requestID = _dependentPluginObject.CentralDataStore.GetAppSettingsValueAsync(EAppSetting.RequestID).ConfigureAwait(false).GetAwaiter().GetResult();
                         var messageResponse = new MessageResponse();
-                        messageResponse.RequestDetails = new System.Collections.Generic.List<RequestDetails>() {
+                        messageResponse.RequestDetails = new List<RequestDetails>() {
                         new RequestDetails()
                         {
                             RequestId = requestID,
@@ -478,7 +477,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     Logger.Error("Sprinklr Reminder Cmd is null");
                     return;
                 }
-                RemoteCommandInfo commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command, (JsonSerializerOptions)null);
+                RemoteCommandInfo commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command);
                 commandInfo.Status = (Enum.TryParse<RemoteScanStatus>(inProgressCommand.Status, out RemoteScanStatus result) ? result : default(RemoteScanStatus));
                 commandInfo.DtVersion = inProgressCommand.DtVersion;
                 IotCommandState iotCommandState = _iotDataAccess.GetIotCommandState(commandInfo.msgId, EIoTCommand.RemoteAction);
@@ -518,7 +517,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 // or Sprinklr command gets its own response; any other gets the timeout code.
                 if (inProgressCommand != null && inProgressCommand.Command != null && inProgressCommand.Status != null && inProgressCommand.DtVersion.HasValue)
                 {
-                    RemoteCommandInfo remoteCommandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command, (JsonSerializerOptions)null);
+                    RemoteCommandInfo remoteCommandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command);
                     remoteCommandInfo.Status = (Enum.TryParse<RemoteScanStatus>(inProgressCommand.Status, out RemoteScanStatus result) ? result : default(RemoteScanStatus));
                     remoteCommandInfo.DtVersion = inProgressCommand.DtVersion;
                     if (remoteCommandInfo.Status == RemoteScanStatus.Pending)

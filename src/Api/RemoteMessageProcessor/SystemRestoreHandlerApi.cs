@@ -352,7 +352,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     return;
                 }
 
-                _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
+                _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Failed);
             }
             catch (Exception ex)
             {
@@ -374,7 +374,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             // The setting is saved and the command is marked Done before any restart, so both
             // persist across the reboot.
             _dependentPluginObject.CentralDataStore.SaveAppSettingValueAsync(EAppSetting.Onetimeinvokeoobe, "true", false).GetAsyncResult();
-            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Done);
+            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Done);
 
             // RestartLater only reports and persists the state; the restart is left to the user.
             if (isRestartNow == true)
@@ -409,7 +409,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
 
             var systemRestoreStatus = GenerateSystemRestoreReported(systemRestoreCommand.Source, errorCode.Code.ConvertToInt());
             _iotResponseHandler.SendSystemRestoreStatusToIOT(systemRestoreStatus);
-            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
+            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Failed);
         }
 
         /// <summary>
@@ -679,7 +679,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             // Every error response also marks the in-progress command as Failed, so a reported
             // error always ends the command locally.
             _iotResponseHandler.SendSystemRestoreStatusToIOT(reportedMessage);
-            _iotDataAccess.UpdateInProgressCommandStatus(Torritix.DordeTor.Client.DomainModel.RemoteScanStatus.Failed);
+            _iotDataAccess.UpdateInProgressCommandStatus(RemoteScanStatus.Failed);
         }
         /// <summary>
         /// Method to raise System Restore Event after defer timeout
