@@ -89,7 +89,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
             // The wait handle is never signalled, so the callback runs only on timeout: 1200000 ms
             // = 20 × 60 × 1000, which is twenty minutes. Passing true for executeOnlyOnce makes it
             // fire at most once per registration.
-            this.handleMessageTimeOut = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), OnTimerElapsedEventForProgressMessage, null, 1200000, true);
+            this.handleMessageTimeOut = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), OnTimerElapsedEventForProgressMessage, null, DomainModel.IotConstants.ScanResponseTimeOutInInMilliSeconds, true);
         }
 
         /// <summary>

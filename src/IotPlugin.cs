@@ -228,7 +228,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
             // keeps it from firing again. DisposeTnCAcceptanceTimer unregisters it once the user
             // answers or the UI closes, and first here, so a second click restarts it.
             DisposeTnCAcceptanceTimer();
-            handleTncTimer = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), OnTnCAcceptanceTimerElapsedEvent, null, 420000, true);
+            handleTncTimer = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), OnTnCAcceptanceTimerElapsedEvent, null, IotConstants.TNCTimeOutInInMilliSeconds, true);
         }
         #endregion
 
@@ -315,7 +315,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
                 // hours. For example, with an execution time of 10:00, a click at 11:30 passes
                 // (12:00 >= 11:30) and goes straight to the scan page. A click at 12:30 shows the
                 // TnC page and starts the 7 minute timer.
-                if (dtcCommandTime.AddHours(2) >= DateTime.Now) {
+                if (dtcCommandTime.AddHours(IotConstants.IotSessionTimeInHour) >= DateTime.Now) {
                     navigatePage = GetIotCmdNameOnTncSelectionAsync(true).ConfigureAwait(false).GetAwaiter().GetResult();
                 } else {
                     RemoteCommandInfo remoteCommand = GetInProgressRemoteActionInfo();
@@ -889,7 +889,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
 
             if (inProgressCommand != null) {
                 if (!string.IsNullOrEmpty(inProgressCommand.Command) && !string.IsNullOrEmpty(inProgressCommand.Status)) {
-                    if (inProgressCommand.DtVersion.HasValue && inProgressCommand.CommandType == 0) {
+                    if (inProgressCommand.DtVersion.HasValue && inProgressCommand.CommandType == EIoTCommand.RemoteAction) {
                         RemoteCommandInfo commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command);
                         if (Enum.TryParse(inProgressCommand.Status, out RemoteScanStatus status)) {
                             commandInfo.Status = status;
@@ -1075,7 +1075,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
                 InProgressCommand inProgressCommand = _iotDataAccess.GetInProgressCommand();
                 if (inProgressCommand != null) {
                     if (!string.IsNullOrEmpty(inProgressCommand.Command) && !string.IsNullOrEmpty(inProgressCommand.Status)) {
-                        if (inProgressCommand.DtVersion.HasValue && inProgressCommand.CommandType == 0) {
+                        if (inProgressCommand.DtVersion.HasValue && inProgressCommand.CommandType == EIoTCommand.RemoteAction) {
                             RemoteCommandInfo commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command);
                             // Reboot notifications tied to the interrupted scan are removed. The
                             // same delete is requested twice, once directly and once through
@@ -1331,7 +1331,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot {
             if (inProgressCommand != null) {
                 if (!string.IsNullOrEmpty(inProgressCommand.Command) && !string.IsNullOrEmpty(inProgressCommand.Status)) {
                     if (inProgressCommand.DtVersion.HasValue) {
-                        if (inProgressCommand.CommandType == 0 || inProgressCommand.CommandType == EIoTCommand.drvCat) {
+                        if (inProgressCommand.CommandType == EIoTCommand.RemoteAction || inProgressCommand.CommandType == EIoTCommand.drvCat) {
                             commandInfo = JsonSerializer.Deserialize<RemoteCommandInfo>(inProgressCommand.Command);
                             // A status that does not parse becomes Undefined instead of throwing.
                             if (Enum.TryParse(inProgressCommand.Status, out RemoteScanStatus status)) {

@@ -104,7 +104,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Processor
                     //updating the response details with  details in DriverUpdateProgressResponse for  remote mdm driver scan so tht it will sent to td and send feedback
                     _iotUtility.ProcessErrorFromResponse(message, (DriverUpdateProgressResponse)message.ResponseData, commandInfo, IotCodeInformation.SystemRestartRequiredCode.Code, _ioTEventHandlers);
                     //to clear the progress data in global message collection since we are logging the ovrarching failure
-                    _iotScanProgressHelper.InitializeMessageSegment(0);
+                    _iotScanProgressHelper.InitializeMessageSegment(ScanProgress.InitializingScan);
                     // True tells the caller the message is fully handled; false means neither MDM
                     // failure nor DrvCat install matched.
                     return true;
@@ -123,7 +123,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Processor
                     //raising scan message immediately after deregistering drivermessage to avoid erasing the scan message
                     Task.Run(() => { _iotAgent.RaiseEvent("C19CF0D9-83BE-4CA4-954D-91F715677362", this, eventArgs); });
                     //to clear the progress data in global message collection since we are logging the ovrarching failure
-                    _iotScanProgressHelper.InitializeMessageSegment(0);
+                    _iotScanProgressHelper.InitializeMessageSegment(ScanProgress.InitializingScan);
                     return true;
                 }
             }

@@ -33,7 +33,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
         {
             // A negative or zero count produces an empty list, so the helper never reports
             // progress.
-            InitializeMessageSegment(totalSegment, 0);
+            InitializeMessageSegment(totalSegment, ScanProgress.InitializingScan);
         }
 
         /// <summary>

@@ -282,7 +282,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Utility
                 // effectively one-shot.
                 _terminateTimer = new Timer()
                 {
-                    Interval = TimeSpan.FromSeconds(600).TotalMilliseconds //10 minutes
+                    Interval = TimeSpan.FromSeconds(IotConstants.TerminateCallIntervalinSecs).TotalMilliseconds //10 minutes
                 };
                 _terminateTimer.Elapsed += OnTimerElapsed;
                 _terminateTimer.Enabled = true;

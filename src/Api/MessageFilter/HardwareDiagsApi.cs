@@ -414,7 +414,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
             {
                 _terminateTimer = new Timer()
                 {
-                    Interval = TimeSpan.FromSeconds(600).TotalMilliseconds,
+                    Interval = TimeSpan.FromSeconds(IotConstants.TerminateCallIntervalinSecs).TotalMilliseconds,
                 };
                 _terminateTimer.Elapsed += OnTimerElapsed;
                 _terminateTimer.Enabled = true;

@@ -86,7 +86,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.PassiveScan
 
                 // The command expires three minutes after its timestamp; for example one stamped
                 // 10:00 and handled at 10:04 is reported with the timeout code and not fetched.
-                if (DateTime.Now.Subtract(commandTime).TotalMinutes > 3)
+                if (DateTime.Now.Subtract(commandTime).TotalMinutes > IotConstants.CommercialDtcCommandTimeoutinMinutes)
                 {
                     Logger.Info($"Commercial dtc command is expired. Time: {commandTime}");
                     SendInvalidCommandErrorCodeToIotHub(commercialDtcCommand, IotCodeInformation.TimeOutCode.Code);

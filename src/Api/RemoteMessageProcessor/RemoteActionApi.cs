@@ -215,10 +215,10 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                     // code. A non-numeric ErrorNumber makes Convert throw to the caller's catch.
                     switch (Convert.ToInt32(fileUploadResult.ErrorNumber))
                     {
-                        case 1001:
+                        case (int)EFileUploadError.UIBusy:
                             fileUploadResult.ErrorNumber = Convert.ToInt32(EFileUploadError.UIBusy).ToString();
                             break;
-                        case 1003:
+                        case (int)EFileUploadError.UploadLimitExceeded:
                             fileUploadResult.ErrorNumber = Convert.ToInt32(EFileUploadError.UploadLimitExceeded).ToString();
                             break;
                         default:
@@ -382,7 +382,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 // One-shot expiry timer of 180000 ms (3 minutes). Nothing ever signals the
                 // AutoResetEvent, so the callback always runs by timeout unless
                 // CancelNotificationExpiryEvent unregisters it first.
-                notificationTimerHandle = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), NotificationExpiredEvent, null, 180000, true);
+                notificationTimerHandle = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), NotificationExpiredEvent, null, IotConstants.NotificationTimeOutInMilliSeconds, true);
             }
             catch (Exception ex)
             {
@@ -566,7 +566,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
             // Arms a one-shot reminder 420000 ms (7 minutes) after the first Sprinklr notification
             // expires; executeOnlyOnce is true, so the callback runs once, and the handle is kept
             // so a newer Sprinklr command can cancel it.
-            sprinklrCmdReminderHandle = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), ReminderEventForSprinklr, null, 420000, true);
+            sprinklrCmdReminderHandle = ThreadPool.RegisterWaitForSingleObject(new AutoResetEvent(false), ReminderEventForSprinklr, null, IotConstants.SprinklrReminderTimeInMilliSeconds, true);
         }
         private void InitiatePassiveTdScan(RemoteCommandInfo commandInfo)
         {
@@ -594,7 +594,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
                 return true;//no specific checks for Puppy to client scenario
             }
             //Bug 281065 : Improper handling of Cancel and Ack trigger from the cloud while the securtiyscan is in progress
-            if ((int)commandInfo.Cmd == 11)
+            if (commandInfo.Cmd == RemoteScanCommand.Security)
             {
                 // A missing or unparsable setting reads as false, so either absent flag causes the
                 // mismatch error.

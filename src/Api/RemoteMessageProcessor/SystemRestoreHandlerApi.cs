@@ -730,30 +730,30 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.RemoteMessageProcessor
 
             switch (notificationState)
             {
-                case 1:
+                case (int)WindowsNotificationState.Idle:
                     errorCode = IotCodeInformation.NotificationNotShownAsUserNotPresentCode.Code;
                     break;
-                case 2:
-                case 4:
+                case (int)WindowsNotificationState.ScreenProjection:
+                case (int)WindowsNotificationState.PreSpecifiedTimeNotPresent:
                     errorCode = IotCodeInformation.NotificationNotShownSystemInPresentationModeCode.Code;
                     break;
-                case 3:
+                case (int)WindowsNotificationState.OpeningFullScreenViaDirect3dExclusivefullscreenApp:
                     errorCode = IotCodeInformation.NotificationNotShownSystemRunningDirect3dFullScreenCode.Code;
                     break;
-                case 6:
+                case (int)WindowsNotificationState.QuietHourMode:
                     errorCode = IotCodeInformation.NotificationNotShownSystemInQuietModeCode.Code;
                     break;
-                case 8:
+                case (int)WindowsNotificationState.QuietTimeNotPresent:
                     errorCode = IotCodeInformation.NotificationNotShownSystemIdleCode.Code;
                     break;
-                case 9:
+                case (int)WindowsNotificationState.AlwaysQuietMode:
                     errorCode = IotCodeInformation.UnknownErrorCode.Code;
                     break;
                 case 10:
                 case 11:
                     errorCode = IotCodeInformation.FeatureNotEnabledCode.Code;
                     break;
-                case 12:
+                case (int)WindowsNotificationState.NotificationsDisable:
                     errorCode = IotCodeInformation.SystemNotificationsDisabled.Code;
                     break;
             }
