@@ -43,12 +43,12 @@ namespace Torritix.DordeTor.Client.Plugin.Iot
         private static IServiceProvider _serviceProvider; 
 
         /// <summary>
-        /// Backing variable for holds the config object for endpoint.json
+        /// Backing variable for holds the config object for endPoints.json
         /// </summary>
         private static IConfigurationRoot _configuration;
 
         /// <summary>
-        /// Backing variable for holds the config object for applicationConfiguration.json
+        /// Backing variable for holds the config object for applicationSettings.json
         /// </summary>
         private static IConfigurationRoot _applicationConfiguration;
 

@@ -96,7 +96,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.DomainModel
         /// </summary>
         featureElevation,
         /// <summary>
-        /// The driver catalog command type. Its name matches IotCommandConstants.DrvCatCommand
+        /// The driver catalog command type. Its name matches IotConstants.DrvCatCommand
         /// "drvCat".
         /// </summary>
         drvCat,

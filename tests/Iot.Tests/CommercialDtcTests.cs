@@ -5,6 +5,7 @@ using Torritix.DordeTor.Client.DomainModel.Iot;
 using Torritix.DordeTor.Client.Plugin.Iot;
 using Torritix.DordeTor.Client.Plugin.Iot.DataStore;
 using Torritix.DordeTor.Client.Plugin.Iot.DomainModel;
+using Torritix.DordeTor.Client.Plugin.Iot.Utility;
 using Torritix.DordeTor.Client.RestFramework;
 using Torritix.DordeTor.Client.Utilities;
 using Xunit;
@@ -60,7 +61,7 @@ namespace Iot.Tests
 
             _fixture.Plugin.HandleCancelBtnClickAsync(ENotificationName.DrvCatEndSessionInitiated).Wait();
             Assert.True(Wait.Until(() => Results.Any()));
-            Assert.Equal("1007", (string)Results.Single()["ErrorCode"]);
+            Assert.Equal(IotCodeInformation.NotApprovedCode.Code, (string)Results.Single()["ErrorCode"]);
             Assert.Equal((int)RemoteScanCommand.DiskCleanup, (int)Results.Single()["Cmd"]);
         }
 
@@ -70,24 +71,24 @@ namespace Iot.Tests
             var account = _fixture.Host.MyAccount;
             string token = account.AccessToken;
             Server.AddMessage("m", Message("m", (int)RemoteScanCommand.DiskCleanup, 600));
-            Send(0, 2, "m");
+            Send(0, (int)RemoteActionTriggerdSource.COMMERCIAL_DTC, "m");
             Assert.True(Wait.Until(() => Results.Count == 1, 15000));
-            Send(Now - 240, 2, "m");
+            Send(Now - 240, (int)RemoteActionTriggerdSource.COMMERCIAL_DTC, "m");
             Assert.True(Wait.Until(() => Results.Count == 2, 15000));
             account.AccessToken = null;
             try
             {
-                Send(Now - 1, 2, "m");
+                Send(Now - 1, (int)RemoteActionTriggerdSource.COMMERCIAL_DTC, "m");
                 Assert.True(Wait.Until(() => Results.Count == 3, 15000));
             }
             finally
             {
                 account.AccessToken = token;
             }
-            Send(Now - 2, 2, "unknown");
+            Send(Now - 2, (int)RemoteActionTriggerdSource.COMMERCIAL_DTC, "unknown");
             Assert.True(Wait.Until(() => Results.Count == 4, 15000));
 
-            Assert.Equal(new[] { "1001", "1006", "1126", "1126" }, Results.Select(r => (string)r["ErrorCode"]));
+            Assert.Equal(new[] { IotCodeInformation.InvalidCommandCode.Code, IotCodeInformation.TimeOutCode.Code, IotCodeInformation.SatdApiCallFailed.Code, IotCodeInformation.SatdApiCallFailed.Code }, Results.Select(r => (string)r["ErrorCode"]));
             Assert.All(Results, r => Assert.Equal((int)RemoteScanCommand.CommercialDtc, (int)r["Cmd"]));
             // Only the last one reached the service.
             Assert.Equal(new[] { "unknown" }, Server.Queries.Single());
@@ -104,7 +105,7 @@ namespace Iot.Tests
             Thread.Sleep(1500);
 
             Assert.Single(Server.Queries);
-            Assert.Equal("1126", (string)Results.Single()["ErrorCode"]);
+            Assert.Equal(IotCodeInformation.SatdApiCallFailed.Code, (string)Results.Single()["ErrorCode"]);
         }
 
         [Fact]

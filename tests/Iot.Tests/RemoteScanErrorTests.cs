@@ -116,7 +116,7 @@ namespace Iot.Tests
                     _fixture.Host.DataStore.LastRecommendationBatch = batch;
                     var request = Start(hardware, "RunTestAsync", RemoteScanCommand.Hwscan);
                     hardware.RaiseProgress(Response(request, 100, new DiagsRunningInformation { Scripts = new() { ResultKey = "Failed" } }));
-                    Assert.Equal("0000", ResultCode());
+                    Assert.Equal(IotCodeInformation.SuccessCode.Code, ResultCode());
                     Assert.Equal((int)TestResult.Failed, (int)Result["Details"]["TestResult"]);
                     Assert.Null(Result["Details"]["Recommendation"]);
                 }

@@ -94,7 +94,7 @@ namespace Iot.Tests
             SendTdCommand(RemoteScanCommand.driverCheck);
             Assert.True(WaitForResult());
             Assert.Equal(scans + 1, Count(_fixture.Host.DriverManager, "ScanAsync"));
-            Assert.Equal("0000", (string)Result["ErrorCode"]);
+            Assert.Equal(IotCodeInformation.SuccessCode.Code, (string)Result["ErrorCode"]);
             Assert.False(string.IsNullOrEmpty((string)Result["FileToken"]));
             Assert.Equal((int)TestResult.Pass, (int)Result["Details"]["TestResult"]);
             Assert.True(_fixture.NextCommandRuns());
@@ -110,7 +110,7 @@ namespace Iot.Tests
                 SendTdCommand(RemoteScanCommand.driverDetails, "[\"D1\"]");
                 Assert.True(WaitForResult());
                 Assert.Equal(installs + 1, Count(_fixture.Host.DriverManager, "DownloadInstallAsync"));
-                Assert.Equal("0000", (string)Result["ErrorCode"]);
+                Assert.Equal(IotCodeInformation.SuccessCode.Code, (string)Result["ErrorCode"]);
                 Assert.Equal((int)RemoteScanStatus.Success, (int)Reported["Status"]);
                 Assert.True(_fixture.NextCommandRuns());
 
@@ -149,7 +149,7 @@ namespace Iot.Tests
                 _fixture.Host.Scheduler.Fire("ScheduleDownloadedDriverInstallEvent");
                 Assert.True(WaitForResult());
                 Assert.Equal(installs + 1, Count(_fixture.Host.DriverManager, "DownloadInstallAsync"));
-                Assert.Equal("0000", (string)Result["ErrorCode"]);
+                Assert.Equal(IotCodeInformation.SuccessCode.Code, (string)Result["ErrorCode"]);
                 Assert.True(_fixture.NextCommandRuns());
             }
             finally
@@ -172,7 +172,7 @@ namespace Iot.Tests
                 SendTdCommand(RemoteScanCommand.DrvCat, "[\"CAT1|3|1\"]");
                 Assert.True(WaitForResult());
                 Assert.Equal(installs + 1, Count(_fixture.Host.DriverManager, "DownloadInstallAsync"));
-                Assert.Equal("0000", (string)Result["ErrorCode"]);
+                Assert.Equal(IotCodeInformation.SuccessCode.Code, (string)Result["ErrorCode"]);
                 Assert.Equal((int)RemoteScanStatus.Success, (int)JsonNode.Parse(_fixture.Device.ReportedProperties)["drvCat"]["Status"]);
                 Assert.True(_fixture.NextCommandRuns());
             }
@@ -202,7 +202,7 @@ namespace Iot.Tests
             SendTdCommand(RemoteScanCommand.DiskCleanup);
             Assert.True(WaitForResult());
             Assert.Equal(scans + 1, Count(_fixture.Host.SreDiagnostics, "RunCleanFileScanAsync"));
-            Assert.Equal("0000", (string)Result["ErrorCode"]);
+            Assert.Equal(IotCodeInformation.SuccessCode.Code, (string)Result["ErrorCode"]);
             Assert.True(Wait.Until(() => (int?)Reported["Status"] == (int)RemoteScanStatus.Completed));
         }
 

@@ -143,7 +143,7 @@ namespace Iot.Tests
             Assert.Null(Primary(SystemRestoreConsentAfterTwoHours));
             Assert.Equal(SystemRestoreUserDeclinedDefer, Shown.Last());
             Assert.Null(Primary(SystemRestoreInformation));
-            Assert.True(Reports(Code(IotCodeInformation.NotApprovedCode), 1));
+            Assert.True(Reports(Code(IotCodeInformation.NotApprovedCode), IotTelemetryMessageSource.IOT_HUB));
 
             // The declined restore has ended: a consent click does nothing, a new restore runs.
             int calls = SystemRestore.Calls.Count;
@@ -162,7 +162,7 @@ namespace Iot.Tests
             Assert.Contains("RestoreSystem 31", SystemRestore.Calls);
             Assert.Contains(31L, _fixture.Host.DataStore.RestorePointUpdates);
             Assert.Equal(SystemRestoreStartedAndRebootRequired, Shown.Last());
-            Assert.True(Reports(SystemRestoreStatus.SystemRestoreNotificationShownToUser, 1));
+            Assert.True(Reports(SystemRestoreStatus.SystemRestoreNotificationShownToUser, IotTelemetryMessageSource.IOT_HUB));
         }
 
         [Fact]
@@ -208,7 +208,7 @@ namespace Iot.Tests
             int restarts = ProcessUtility.RestartRequests.Count;
             StartShown();
             Assert.Null(Secondary(AcDisconnectForSystemRestore));
-            Assert.True(Reports(SystemRestoreStatus.SystemRebootScheduled, 1));
+            Assert.True(Reports(SystemRestoreStatus.SystemRebootScheduled, IotTelemetryMessageSource.IOT_HUB));
             Assert.Equal("true", _fixture.Host.DataStore.AppSettings["Onetimeinvokeoobe"]);
             Assert.Equal(restarts, ProcessUtility.RestartRequests.Count);
 

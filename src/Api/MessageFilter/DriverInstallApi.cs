@@ -258,8 +258,7 @@ namespace Torritix.DordeTor.Client.Plugin.Iot.Api.MessageFilter
                                 case EDriverOperationCategory.Download:
                                     Logger.Info("Driver download status:Download Completed");
                                     _iotResponseHandler.SendStatusMessage(RemoteScanCommand.Install, RemoteScanStatus.FileDownloaded, overallProgress, objRemoteCommandInfo);
-                                    // Calls GetAwaiter without waiting, so the app-state removal
-                                    // runs in the background and its failures are not seen here.
+                                    // The app-state removal is waited for, so its failures reach the catch below.
                                     _ = _dependentPluginObject.CentralDataStore.RemoveCurrentAppStateAsync(EOperationType.DriverInstallation, EScanSource.DTC).GetAwaiter().GetResult();
                                     _ioTEventHandlers.DeregisterDriverScanProgressMessage();
 
