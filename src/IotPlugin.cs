@@ -30,9 +30,9 @@ using Torritix.DordeTor.Client.Utilities.Contracts;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Torritix.DordeTor.Client.Plugin.Iot {
-    [PluginAttribute(PluginId, "Iot plugin", Version = "1.0")]
+    [PluginAttribute(PluginId, PluginName, Version = PluginVersion)]
     [Descriptor(Description = PluginDescription)]
-    [Publisher(Name = PublisherCompany, Website = "https://torritix.com", Support = PublisherSupport)]
+    [Publisher(Name = PublisherCompany, Website = PublisherWebsite, Support = PublisherSupport)]
     [PublishedInterface(typeof(IIotPlugin))]
     [PluginRequires(Id = "{7c9e6679-7425-40de-944b-e07fc1f90ae7}", Version = "1.0")]
     [PluginRequires(Id = "{90fc112c-d4d6-48f7-8388-17bd13e16a38}", Version = "1.0")]
